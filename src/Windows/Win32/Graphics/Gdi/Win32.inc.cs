@@ -36,11 +36,11 @@ namespace Windows.Win32.Graphics.Gdi
 
         public override unsafe string ToString() => $"0x{(nuint)Value:x}";
 
-        public static unsafe implicit operator nint(HGDIOBJ value) => new nint(value.Value);
+        public static unsafe implicit operator nint(HGDIOBJ value) => (nint)value.Value;
 
-        public static unsafe explicit operator HGDIOBJ(nint value) => new HGDIOBJ(value.ToPointer());
+        public static unsafe explicit operator HGDIOBJ(nint value) => new HGDIOBJ((void*)value);
 
-        public static unsafe explicit operator HGDIOBJ(nuint value) => new HGDIOBJ(value.ToPointer());
+        public static unsafe explicit operator HGDIOBJ(nuint value) => new HGDIOBJ((void*)value);
     }
 }
 namespace Windows.Win32.Foundation
@@ -120,11 +120,11 @@ namespace Windows.Win32.Foundation
 
         public override unsafe string ToString() => $"0x{(nuint)Value:x}";
 
-        public static unsafe implicit operator nint(HANDLE value) => new nint(value.Value);
+        public static unsafe implicit operator nint(HANDLE value) => (nint)value.Value;
 
-        public static unsafe explicit operator HANDLE(nint value) => new HANDLE(value.ToPointer());
+        public static unsafe explicit operator HANDLE(nint value) => new HANDLE((void*)value);
 
-        public static unsafe explicit operator HANDLE(nuint value) => new HANDLE(value.ToPointer());
+        public static unsafe explicit operator HANDLE(nuint value) => new HANDLE((void*)value);
     }
 }
 namespace Windows.Win32.Foundation
@@ -165,11 +165,11 @@ namespace Windows.Win32.Foundation
 
         public override unsafe string ToString() => $"0x{(nuint)Value:x}";
 
-        public static unsafe implicit operator nint(HWND value) => new nint(value.Value);
+        public static unsafe implicit operator nint(HWND value) => (nint)value.Value;
 
-        public static unsafe explicit operator HWND(nint value) => new HWND(value.ToPointer());
+        public static unsafe explicit operator HWND(nint value) => new HWND((void*)value);
 
-        public static unsafe explicit operator HWND(nuint value) => new HWND(value.ToPointer());
+        public static unsafe explicit operator HWND(nuint value) => new HWND((void*)value);
 
         public static unsafe implicit operator HANDLE(HWND value) => new HANDLE(value.Value);
     }
