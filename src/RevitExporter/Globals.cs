@@ -557,8 +557,8 @@ namespace RevitExporter
 		public static bool IsGlass(string name)
 		{
 			// The name is split on non-word characters and each word must match a listed name
-			// exactly, ignoring case, so "Glass_Clear" matches but "Fiberglass" does not.
-			string [] words = System.Text.RegularExpressions.Regex.Split(name, @"\W+");
+			// exactly, ignoring case; underscores split words too, so "Glass_Clear" matches but "Fiberglass" does not.
+			string [] words = System.Text.RegularExpressions.Regex.Split(name, @"[\W_]+");
 			foreach (string w in words)
 			{
 				foreach (string st in glassNames)
@@ -576,7 +576,7 @@ namespace RevitExporter
 		public static bool IsWater(string name)
 		{
 			// Matching is by whole word, as in IsGlass.
-			string[] words = System.Text.RegularExpressions.Regex.Split(name, @"\W+");
+			string[] words = System.Text.RegularExpressions.Regex.Split(name, @"[\W_]+");
 			foreach (string w in words)
 			{
 				foreach (string st in waterNames)
