@@ -1,4 +1,4 @@
-// A plain stand-in for Revit's API (Autodesk.Revit.DB image export): draws a view's triangles flat, seen along the view direction (README).
+// A plain stand-in for Revit's API (Autodesk.Revit.DB image export): writes a blank image of the view (README).
 using System.Drawing;
 using System.Drawing.Imaging;
 
@@ -77,84 +77,19 @@ namespace Autodesk.Revit.DB
     public partial class Document
     {
         /// <summary>
-        /// Writes each view (the set of views, or the active one) as a PNG of PixelSize pixels
-        /// across: the view's triangles in grey on white, projected along the view direction.
+        /// Writes each view (the set of views, or the active one) as a blank PNG of PixelSize
+        /// pixels: there is no renderer here.
         /// </summary>
         public void ExportImage(ImageExportOptions options)
         {
             IList<ElementId> viewIds = options.ExportRange == ExportRange.SetOfViews ? options.GetViewsAndSheets() : new List<ElementId> { ActiveView.Id };
             foreach (ElementId viewId in viewIds)
             {
-                var view = (View3D)GetElement(viewId);
-                var collector = new TriangleCollector();
-                new CustomExporter(this, collector).Export(view);
-                ViewOrientation3D orientation = view.GetOrientation();
-                XYZ up = orientation.UpDirection, right = orientation.ForwardDirection.CrossProduct(up);
-                List<PointF[]> triangles = collector.Triangles.Select(t => t.Select(p => new PointF((float)p.DotProduct(right), (float)-p.DotProduct(up))).ToArray()).ToList();
-                List<PointF> all = triangles.SelectMany(t => t).ToList();
-                float minX = all.Count > 0 ? all.Min(p => p.X) : 0, minY = all.Count > 0 ? all.Min(p => p.Y) : 0;
-                float width = all.Count > 0 ? all.Max(p => p.X) - minX : 1, height = all.Count > 0 ? all.Max(p => p.Y) - minY : 1;
-                float scale = (options.PixelSize - 1) / Math.Max(width, 1e-6f);
-                using var bitmap = new Bitmap(options.PixelSize, Math.Max(1, (int)Math.Ceiling(height * scale) + 1));
+                using var bitmap = new Bitmap(options.PixelSize, options.PixelSize);
                 using (Graphics g = Graphics.FromImage(bitmap))
-                {
                     g.Clear(System.Drawing.Color.White);
-                    foreach (PointF[] t in triangles)
-                        g.FillPolygon(Brushes.Gray, t.Select(p => new PointF((p.X - minX) * scale, (p.Y - minY) * scale)).ToArray());
-                }
                 string path = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(options.FilePath), System.IO.Path.GetFileNameWithoutExtension(options.FilePath) + ImageExportOptions.GetFileName(this, viewId) + ".png");
                 bitmap.Save(path, ImageFormat.Png);
-            }
-        }
-
-        /// <summary>
-        /// Gathers the exported triangles in model coordinates.
-        /// </summary>
-        class TriangleCollector : IExportContext
-        {
-            readonly Stack<Transform> transforms = new Stack<Transform>();
-
-            public List<XYZ[]> Triangles { get; } = new List<XYZ[]>();
-
-            public bool Start()
-            {
-                transforms.Push(Transform.Identity);
-                return true;
-            }
-
-            public void Finish() { }
-            public bool IsCanceled() => false;
-            public RenderNodeAction OnViewBegin(ViewNode node) => RenderNodeAction.Proceed;
-            public void OnViewEnd(ElementId elementId) { }
-            public RenderNodeAction OnElementBegin(ElementId elementId) => RenderNodeAction.Proceed;
-            public void OnElementEnd(ElementId elementId) { }
-
-            public RenderNodeAction OnInstanceBegin(InstanceNode node)
-            {
-                transforms.Push(transforms.Peek().Multiply(node.GetTransform()));
-                return RenderNodeAction.Proceed;
-            }
-
-            public void OnInstanceEnd(InstanceNode node) => transforms.Pop();
-
-            public RenderNodeAction OnLinkBegin(LinkNode node)
-            {
-                transforms.Push(transforms.Peek().Multiply(node.GetTransform()));
-                return RenderNodeAction.Proceed;
-            }
-
-            public void OnLinkEnd(LinkNode node) => transforms.Pop();
-            public RenderNodeAction OnFaceBegin(FaceNode node) => RenderNodeAction.Proceed;
-            public void OnFaceEnd(FaceNode node) { }
-            public void OnRPC(RPCNode node) { }
-            public void OnLight(LightNode node) { }
-            public void OnMaterial(MaterialNode node) { }
-
-            public void OnPolymesh(PolymeshTopology node)
-            {
-                Transform t = transforms.Peek();
-                foreach (PolymeshFacet f in node.GetFacets())
-                    Triangles.Add(new[] { t.OfPoint(node.GetPoint(f.V1)), t.OfPoint(node.GetPoint(f.V2)), t.OfPoint(node.GetPoint(f.V3)) });
             }
         }
     }
