@@ -65,7 +65,6 @@ namespace RevitExporter
 
         public void Init(Document doc)
         {
-            Clear();
             texturePaths = new string[0];
             if (File.Exists(LorderoPlugin.RevitIniPath))
             {

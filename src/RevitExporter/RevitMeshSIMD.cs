@@ -41,7 +41,7 @@ namespace RevitExporter
 
         /// <summary>
         /// A polymesh from the custom exporter. Normals are given per point, per facet or once
-        /// for the whole mesh.
+        /// for the whole mesh; uvs per point or not at all.
         /// </summary>
         public RevitMeshSIMD(Transform transform, PolymeshTopology polyMesh)
         {
@@ -52,18 +52,19 @@ namespace RevitExporter
 
             Init(transform, corners.Select(v => points[v]).ToList(), Enumerable.Range(0, corners.Count).ToList(),
                 corners.Select((v, c) => normals[GetNormalIndex(polyMesh.DistributionOfNormals, v, c)]).ToList(),
-                corners.Select(v => uvs[v]).ToList());
+                uvs.Count > 0 ? corners.Select(v => uvs[v]).ToList() : null);
         }
 
         /// <summary>
-        /// A triangulated face. A face has no uvs, so they are zero.
+        /// A triangulated face. A face has no uvs; missing uvs are zero.
         /// </summary>
         public RevitMeshSIMD(Transform transform, Mesh mesh)
         {
+            IList<XYZ> points = mesh.Vertices;
             List<int> corners = Enumerable.Range(0, mesh.NumTriangles).Select(t => mesh.get_Triangle(t))
                 .SelectMany(t => new[] { (int)t.get_Index(0), (int)t.get_Index(1), (int)t.get_Index(2) }).ToList();
 
-            Init(transform, corners.Select(v => mesh.Vertices[v]).ToList(), Enumerable.Range(0, corners.Count).ToList(),
+            Init(transform, corners.Select(v => points[v]).ToList(), Enumerable.Range(0, corners.Count).ToList(),
                 corners.Select((v, c) => mesh.GetNormal(GetNormalIndex(mesh.DistributionOfNormals, v, c))).ToList(), null);
         }
 

@@ -191,9 +191,9 @@ namespace RevitExporter
                     if (!welded.TryGetValue(hashes[i], out remap[i]))
                     {
                         remap[i] = welded[hashes[i]] = welded.Count;
-                        points.AddRange(mesh.vertices.Skip(i * 3).Take(3));
-                        normals.AddRange(mesh.normals.Skip(i * 3).Take(3));
-                        uvs.AddRange(mesh.uvs.Skip(i * 2).Take(2));
+                        points.AddRange(new ArraySegment<float>(mesh.vertices, i * 3, 3));
+                        normals.AddRange(new ArraySegment<float>(mesh.normals, i * 3, 3));
+                        uvs.AddRange(new ArraySegment<float>(mesh.uvs, i * 2, 2));
                     }
                 }
                 indices.AddRange(mesh.indices.Select(i => remap[i]));
