@@ -433,7 +433,7 @@ namespace RevitExporter
             //
             // Update documents
             //
-            foreach (KeyValuePair<int, RevitLiveDocument> item in liveDocuments)
+            foreach (KeyValuePair<int, RevitLiveDocument> item in liveDocuments.ToList())
             {
                 RevitLiveDocument liveDocument = item.Value;
 
@@ -468,7 +468,7 @@ namespace RevitExporter
             //
             // Update scene from delayed elements
             //
-            foreach (KeyValuePair<int, IList<Tuple<ICollection<ElementId>, ICollection<ElementId>, ICollection<ElementId>>>> item in delayedElements)
+            foreach (KeyValuePair<int, IList<Tuple<ICollection<ElementId>, ICollection<ElementId>, ICollection<ElementId>>>> item in delayedElements.ToList())
             {
                 if (liveDocuments.ContainsKey(item.Key))
                 {
