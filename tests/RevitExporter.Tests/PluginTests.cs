@@ -157,7 +157,7 @@ namespace RevitExporter.Tests
             view.SetOrientation(new ViewOrientation3D(new XYZ(10, 20, 5), XYZ.BasisZ, XYZ.BasisY));
             Start();
             uiApp.RaiseIdling();
-            BlockView camera = reader.GetBlocks<BlockView>(0x57454956).Single();
+            BlockView camera = reader.GetBlocks<BlockView>((uint)BlockType.viewSync).Single();
             Assert.Equal((1u, "{3D}"), (camera.SyncEnabled, camera.Name));
             Assert.Equal(new[] { 3.048f, 1.524f, 6.096f }, camera.Pos.Select(v => (float)Math.Round(v, 3)));
 
