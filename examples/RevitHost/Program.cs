@@ -67,12 +67,20 @@ for (string line = ""; line != "quit" && line != null; line = Console.ReadLine()
     if (int.TryParse(line, out int number) && number >= 1 && number <= buttons.Count)
     {
         PushButton button = buttons[number - 1];
-        // Revit runs a button only while it is enabled, creating the class it names.
+        // Revit runs a button only while it is enabled, creating the class it names, and reports
+        // a command that throws.
         if (button.Enabled)
         {
-            var command = (IExternalCommand)Assembly.LoadFrom(button.AssemblyName).CreateInstance(button.ClassName);
-            string message = "";
-            Console.WriteLine(button.ItemText + ": " + command.Execute(new ExternalCommandData { Application = uiApp, View = doc.ActiveView }, ref message, new ElementSet()));
+            try
+            {
+                var command = (IExternalCommand)Assembly.LoadFrom(button.AssemblyName).CreateInstance(button.ClassName);
+                string message = "";
+                Console.WriteLine(button.ItemText + ": " + command.Execute(new ExternalCommandData { Application = uiApp, View = doc.ActiveView }, ref message, new ElementSet()));
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(button.ItemText + " failed: " + ex.Message);
+            }
         }
         else
         {
