@@ -43,21 +43,15 @@ namespace RevitExporter
         /// Takes the header's Busy lock, waiting up to wait milliseconds while Lordero holds it.
         /// The blocks are changed even when the lock could not be had.
         /// </summary>
-        /// <returns>true if the lock is held.</returns>
-        public bool StartTransaction(int wait = 100)
+        public void StartTransaction(int wait = 100)
         {
             if (isTransactionActive)
-                return true;
+                return;
 
             isTransactionActive = true;
             Stopwatch sw = Stopwatch.StartNew();
-            while (!liveConnection.SetBusy())
-            {
-                if (sw.ElapsedMilliseconds >= wait)
-                    return false;
+            while (!liveConnection.SetBusy() && sw.ElapsedMilliseconds < wait)
                 Thread.Sleep(1);
-            }
-            return true;
         }
 
         /// <summary>
