@@ -201,8 +201,12 @@ namespace RevitExporter.Tests
             doc.PathName = "";
             Assert.Equal(new[] { "Lordero LiveSync - Save project first" }, Click("LiveSyncStart"));
             Assert.Equal("Start", Buttons["LiveSyncStart"].ItemText);
+            Assert.False(Open());
         }
 
+        /// <summary>
+        /// An install older than the plugin needs counts as none.
+        /// </summary>
         [Fact]
         public void StartWithoutLorderoOffersToLearnMore()
         {
