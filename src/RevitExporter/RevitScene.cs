@@ -203,10 +203,14 @@ namespace RevitExporter
             geometry.PointCount = (uint)welded.Count;
             geometry.IndexCount = (uint)indices.Count;
             geometry.UvSetCount = 1;
-            geometry.SetPoints(points.ToArray());
-            geometry.SetNormals(normals.ToArray());
-            geometry.SetUvs(uvs.ToArray());
-            geometry.SetIndices(indices.ToArray());
+            // A surface whose elements are all gone keeps an empty buffer: the header alone.
+            if (welded.Count > 0)
+            {
+                geometry.SetPoints(points.ToArray());
+                geometry.SetNormals(normals.ToArray());
+                geometry.SetUvs(uvs.ToArray());
+                geometry.SetIndices(indices.ToArray());
+            }
 
             liveConnection.BlockSetStatus(block, 1);
             block.GeometryTimeStamp = block.TimeStamp;

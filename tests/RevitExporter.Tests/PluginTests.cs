@@ -170,12 +170,11 @@ namespace RevitExporter.Tests
         [Fact]
         public void ActivatingAnother3DViewRebindsAndClosingTheDocumentStops()
         {
-            TestModel.AddBox(doc, new Wall(), BuiltInCategory.OST_Walls, brick, new XYZ(20, 0, 0), new XYZ(30, 1, 10));
             Start();
             var other = doc.AddElement(new View3D { Name = "Back", IsPerspective = true });
             other.HideElements(new List<ElementId> { wall.Id });
             uiDoc.ActiveView = other;
-            Assert.Equal(24u, Points());
+            Assert.Equal(0u, Points());
 
             doc.Close(false);
             Assert.Equal("Start", Buttons["LiveSyncStart"].ItemText);
