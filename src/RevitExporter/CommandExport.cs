@@ -7,6 +7,9 @@ using Autodesk.Revit.UI;
 using System.IO;
 using System.Windows.Forms;
 using System.Windows.Input;
+using ElraLor.Abstractions.Registry;
+using ElraLor.LiveSync.Revit;
+using ElraLor.LiveSync.Revit.Dialogs;
 
 namespace RevitExporter
 {
@@ -57,31 +60,24 @@ namespace RevitExporter
 
             // check for expert mode
             OptionsExporter exportingOptions;
+            RegistryProvider registryProvider = new RegistryProvider();
+            OptionsConfiguration configuration = new OptionsConfiguration { RegistryPath = "Software\\ElraLor\\PluginForRevit" };
 
             // Holding either Shift key when the command starts opens the extended options dialog.
             bool expertMode = Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift);
             if (expertMode)
             {
-                DialogExporterEx dlgSaveFileEx = new DialogExporterEx();
-                dlgSaveFileEx.InitFileDialog(fileName, initialExportDirectory);
-                if (dlgSaveFileEx.ShowDialog() != DialogResult.OK || dlgSaveFileEx.SaveFileDialog.FileName == "")
-                {
-                    // Cancelling the dialog counts as success, so Revit shows no failure.
-                    return Result.Succeeded;
-                }
-
-                exportingOptions = dlgSaveFileEx.GetExportingOptions();
+                exportingOptions = new DialogExporterEx(registryProvider, configuration).InitializeAndShow(fileName, initialExportDirectory);
             }
             else
             {
-                DialogExporter dlgSaveFile = new DialogExporter();
-                dlgSaveFile.InitFileDialog(fileName, initialExportDirectory);
-                if (dlgSaveFile.ShowDialog() != DialogResult.OK || dlgSaveFile.SaveFileDialog.FileName == "")
-                {
-                    return Result.Succeeded;
-                }
+                exportingOptions = new DialogExporter(registryProvider, configuration).InitializeAndShow(fileName, initialExportDirectory);
+            }
 
-                exportingOptions = dlgSaveFile.GetExportingOptions();
+            if (exportingOptions == null)
+            {
+                // Cancelling the dialog counts as success, so Revit shows no failure.
+                return Result.Succeeded;
             }
 
             exportingOptions.MainView3D = document.ActiveView as View3D;

@@ -601,7 +601,7 @@ namespace RevitExporter {
             isRevitLink = true;
             // currentElementUID still holds the element that was begun before the link, which tags
             // the link's contents.
-            sceneManager.SetLinkUID(currentElementUID);
+            sceneManager?.SetLinkUID(currentElementUID);
 
             // Later UIDs use the linked document's hash until OnLinkEnd pops it and reselects the
             // parent.
@@ -624,7 +624,7 @@ namespace RevitExporter {
             transformationStack.Pop();
 
             isRevitLink = false;
-            sceneManager.SetLinkUID(0); // current element is no longer a revit link
+            sceneManager?.SetLinkUID(0); // current element is no longer a revit link
 
             SelectCurrentDocument();
 
@@ -640,7 +640,7 @@ namespace RevitExporter {
                 }
 
                 currentElementUID = GetElementUID(elementId);
-                sceneManager.SelectElement(currentElementUID);
+                sceneManager?.SelectElement(currentElementUID);
 
                 Element elem = documentStack.Peek().GetElement(elementId);
 

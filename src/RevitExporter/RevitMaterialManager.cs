@@ -209,7 +209,7 @@ namespace RevitExporter
         /// The diffuse bitmap of the material's appearance asset. A file that is not where the
         /// asset says is looked for by its name in the additional render appearance paths.
         /// </summary>
-        protected string GetTexturePath(Material material)
+        protected internal string GetTexturePath(Material material)
         {
             var appearance = material.Document.GetElement(material.AppearanceAssetId) as AppearanceAssetElement;
             Asset bitmap = appearance?.GetRenderingAsset().FindByName("generic_diffuse")?.GetSingleConnectedAsset();

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using Autodesk.Revit.DB;
 using ElraLor.Abstractions.Registry;
 
 namespace ElraLor.LiveSync.Revit
@@ -74,6 +75,11 @@ namespace ElraLor.LiveSync.Revit
         }
 
         public string FilePath { get; set; }
+
+        /// <summary>
+        /// The 3D view that is exported; set by the command, not stored in the registry.
+        /// </summary>
+        public View3D MainView3D { get; set; }
 
         /// <summary>
         /// In case the application has an embedded texture manager, we can collect all the texture slots
