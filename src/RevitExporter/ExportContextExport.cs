@@ -49,17 +49,10 @@ namespace RevitExporter {
         }
 
         /// <summary>
-        /// The collections are kept in the solids pass so both passes go into one file. The
-        /// insertion point is the exporter's.
+        /// As ExportContextLive's Start, with the exporter's insertion point. What the passes
+        /// collect is kept, so both go into one file.
         /// </summary>
         public new bool Start() {
-            if (!IsSolidsPass) {
-                materials.Clear();
-                meshes.Clear();
-                elementNames.Clear();
-                nodeMarkers.Clear();
-                lights.Clear();
-            }
             documentStack.Clear();
             documentStack.Push(mainDocument);
             SelectCurrentDocument();
