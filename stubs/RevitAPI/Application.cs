@@ -37,7 +37,6 @@ namespace Autodesk.Revit.ApplicationServices
         public string SubVersionNumber { get; set; } = "2024.0";
         public string VersionName => "Autodesk Revit " + VersionNumber;
         public LanguageType Language { get; set; } = LanguageType.English_USA;
-        public string Username { get; set; } = "";
         public string CurrentUsersAddinsDataFolderPath { get; set; } = "";
         public Autodesk.Revit.Creation.Application Create { get; } = new Autodesk.Revit.Creation.Application();
 

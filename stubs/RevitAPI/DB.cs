@@ -21,8 +21,6 @@ namespace Autodesk.Revit.DB
 
         public long Value { get; }
 
-        public int IntegerValue => (int)Value;
-
         public bool Equals(ElementId other) => other is not null && other.Value == Value;
 
         public override bool Equals(object obj) => Equals(obj as ElementId);
@@ -131,7 +129,7 @@ namespace Autodesk.Revit.DB
             Title = title;
             PathName = pathName;
             Application = application ?? new Autodesk.Revit.ApplicationServices.Application();
-            Settings = new Settings(this);
+            Settings = new Settings();
             ActiveProjectLocation = AddElement(new ProjectLocation());
             AddElement(new BasePoint(false));
             AddElement(new BasePoint(true));
@@ -150,8 +148,6 @@ namespace Autodesk.Revit.DB
         /// Set by RevitLinkInstance for the linked model.
         /// </summary>
         public bool IsLinked { get; set; }
-
-        public bool IsFamilyDocument { get; set; }
 
         public bool IsValidObject { get; private set; } = true;
 
@@ -200,8 +196,6 @@ namespace Autodesk.Revit.DB
         {
             face.PaintMaterialId = null;
         }
-
-        public bool IsPainted(ElementId elementId, Face face) => face.PaintMaterialId is not null;
 
         /// <summary>
         /// Raises the application's DocumentClosing; the document is invalid afterwards.
@@ -300,21 +294,6 @@ namespace Autodesk.Revit.DB
                 .ToList();
         }
 
-        /// <summary>
-        /// The box around the element's geometry, or null without geometry.
-        /// </summary>
-        public BoundingBoxXYZ get_BoundingBox(View view)
-        {
-            List<XYZ> points = GetModelPoints().ToList();
-            if (points.Count == 0)
-                return null;
-            return new BoundingBoxXYZ
-            {
-                Min = new XYZ(points.Min(p => p.X), points.Min(p => p.Y), points.Min(p => p.Z)),
-                Max = new XYZ(points.Max(p => p.X), points.Max(p => p.Y), points.Max(p => p.Z)),
-            };
-        }
-
         public bool IsHidden(View view) => view.HiddenElementIds.Contains(Id);
 
         public Parameter LookupParameter(string name) => parameters.FirstOrDefault(p => p.Definition.Name == name);
@@ -387,10 +366,7 @@ namespace Autodesk.Revit.DB
         public Category GraphicsStyleCategory { get; set; }
     }
 
-    public partial class DesignOption : Element
-    {
-        public bool IsPrimary { get; set; }
-    }
+    public partial class DesignOption : Element { }
 
     public abstract partial class Instance : Element
     {
@@ -479,11 +455,6 @@ namespace Autodesk.Revit.DB
         ProjectPosition position = new ProjectPosition(0, 0, 0, 0);
 
         public ProjectPosition GetProjectPosition(XYZ point) => position;
-
-        public void SetProjectPosition(XYZ point, ProjectPosition position)
-        {
-            this.position = position;
-        }
     }
 
     public partial class ProjectPosition
@@ -542,12 +513,6 @@ namespace Autodesk.Revit.DB
 
         public ElementId AppearanceAssetId { get; set; } = ElementId.InvalidElementId;
 
-        public string MaterialCategory { get; set; } = "";
-
-        public string MaterialClass { get; set; } = "";
-
-        public bool UseRenderAppearanceForShading { get; set; }
-
         internal override void OnAdded()
         {
             Category = Category.GetCategory(Document, BuiltInCategory.OST_Materials);
@@ -563,11 +528,6 @@ namespace Autodesk.Revit.DB
         public static AppearanceAssetElement Create(Document document, string name, Autodesk.Revit.DB.Visual.Asset asset) => document.AddElement(new AppearanceAssetElement { Name = name, renderingAsset = asset });
 
         public Autodesk.Revit.DB.Visual.Asset GetRenderingAsset() => renderingAsset;
-
-        public void SetRenderingAsset(Autodesk.Revit.DB.Visual.Asset asset)
-        {
-            renderingAsset = asset;
-        }
     }
 
     public partial class Definition
@@ -600,12 +560,9 @@ namespace Autodesk.Revit.DB
         public Definition Definition { get; }
         public StorageType StorageType { get; }
         public bool HasValue => value is not null;
-        public bool IsReadOnly => false;
 
         public double AsDouble() => value is double d ? d : 0.0;
         public int AsInteger() => value is int i ? i : 0;
-        public string AsString() => value as string;
-        public ElementId AsElementId() => value as ElementId ?? ElementId.InvalidElementId;
 
         public bool Set(double value) => SetValue(value);
         public bool Set(int value) => SetValue(value);
@@ -675,12 +632,7 @@ namespace Autodesk.Revit.DB
     /// </summary>
     public partial class Categories : CategoryNameMap
     {
-        readonly Document document;
-
-        internal Categories(Document document)
-        {
-            this.document = document;
-        }
+        internal Categories() { }
 
         public Category get_Item(BuiltInCategory categoryId)
         {
@@ -699,13 +651,6 @@ namespace Autodesk.Revit.DB
             return category;
         }
 
-        public Category NewSubcategory(Category parentCategory, string name)
-        {
-            var category = new Category(document.NewElementId(), name, parentCategory, parentCategory.CategoryType);
-            parentCategory.SubCategories.Items.Add(category);
-            return category;
-        }
-
         internal Category Find(ElementId id)
         {
             IEnumerable<Category> all = Items.SelectMany(c => c.SubCategories.Prepend(c));
@@ -715,9 +660,9 @@ namespace Autodesk.Revit.DB
 
     public partial class Settings
     {
-        internal Settings(Document document)
+        internal Settings()
         {
-            Categories = new Categories(document);
+            Categories = new Categories();
         }
 
         public Categories Categories { get; }
@@ -732,14 +677,6 @@ namespace Autodesk.Revit.DB
         public int Size => elements.Count;
         public bool IsEmpty => elements.Count == 0;
         public bool Contains(Element element) => elements.Contains(element);
-
-        public bool Insert(Element element)
-        {
-            if (elements.Contains(element))
-                return false;
-            elements.Add(element);
-            return true;
-        }
 
         public void Clear() => elements.Clear();
         public IEnumerator<Element> GetEnumerator() => elements.GetEnumerator();
@@ -767,25 +704,13 @@ namespace Autodesk.Revit.DB
 
         public FilteredElementCollector OfClass(Type type) => Filter(type.IsInstanceOfType);
 
-        public FilteredElementCollector OfCategory(BuiltInCategory category) => Filter(e => e.Category is not null && e.Category.Id.Value == (long)category);
-
-        public FilteredElementCollector OfCategoryId(ElementId categoryId) => Filter(e => e.Category is not null && e.Category.Id == categoryId);
-
         public FilteredElementCollector WhereElementIsNotElementType() => Filter(e => !(e is ElementType));
 
-        public FilteredElementCollector WhereElementIsElementType() => Filter(e => e is ElementType);
-
         public FilteredElementCollector WhereElementIsViewIndependent() => Filter(e => !e.ViewSpecific);
-
-        public IList<Element> ToElements() => this.ToList();
-
-        public ICollection<ElementId> ToElementIds() => this.Select(e => e.Id).ToList();
 
         public int GetElementCount() => this.Count();
 
         public Element FirstElement() => this.FirstOrDefault();
-
-        public ElementId FirstElementId() => FirstElement()?.Id ?? ElementId.InvalidElementId;
 
         public IEnumerator<Element> GetEnumerator() => document.Elements.Where(e => filters.All(f => f(e))).ToList().GetEnumerator();
 

@@ -38,7 +38,6 @@ namespace Autodesk.Revit.DB.Events
         public ICollection<ElementId> GetAddedElementIds() => added.ToList();
         public ICollection<ElementId> GetDeletedElementIds() => deleted.ToList();
         public ICollection<ElementId> GetModifiedElementIds() => modified.ToList();
-        public IList<string> GetTransactionNames() => new List<string>();
     }
 
     public partial class DocumentClosingEventArgs : RevitAPIPreEventArgs
@@ -57,8 +56,6 @@ namespace Autodesk.Revit.UI.Events
     public partial class IdlingEventArgs : Autodesk.Revit.DB.Events.RevitAPIEventArgs
     {
         internal IdlingEventArgs() { }
-
-        public void SetRaiseWithoutDelay() { }
     }
 
     public partial class ViewActivatedEventArgs : Autodesk.Revit.DB.Events.RevitAPIEventArgs

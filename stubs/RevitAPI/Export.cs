@@ -128,8 +128,6 @@ namespace Autodesk.Revit.DB
         public double TargetDistance { get; }
         public double NearDistance { get; }
         public double FarDistance { get; }
-        public double UpOffset => 0;
-        public double RightOffset => 0;
         public bool IsValidObject => true;
     }
 
@@ -143,8 +141,6 @@ namespace Autodesk.Revit.DB
         }
 
         public Transform GetTransform() => new Transform(transform);
-
-        public Autodesk.Revit.DB.Visual.Asset GetAsset() => null;
     }
 
     /// <summary>
@@ -168,14 +164,7 @@ namespace Autodesk.Revit.DB
 
     public partial class FaceNode : RenderNode
     {
-        readonly Face face;
-
-        internal FaceNode(Face face)
-        {
-            this.face = face;
-        }
-
-        public Face GetFace() => face;
+        internal FaceNode() { }
     }
 
     /// <summary>
@@ -184,8 +173,6 @@ namespace Autodesk.Revit.DB
     /// </summary>
     public partial class MaterialNode : RenderNode
     {
-        readonly Autodesk.Revit.DB.Visual.Asset appearance;
-
         internal MaterialNode(Document document, ElementId materialId)
         {
             MaterialId = materialId;
@@ -195,7 +182,6 @@ namespace Autodesk.Revit.DB
             Transparency = (material?.Transparency ?? 0) / 100.0;
             Glossiness = material?.Shininess ?? 0;
             Smoothness = material?.Smoothness ?? 0;
-            appearance = (document.GetElement(material?.AppearanceAssetId) as AppearanceAssetElement)?.GetRenderingAsset();
         }
 
         public ElementId MaterialId { get; }
@@ -203,12 +189,7 @@ namespace Autodesk.Revit.DB
         public double Transparency { get; }
         public int Glossiness { get; }
         public int Smoothness { get; }
-        public bool HasOverriddenAppearance => false;
         public bool IsValidObject => true;
-
-        public Autodesk.Revit.DB.Visual.Asset GetAppearance() => appearance;
-
-        public Autodesk.Revit.DB.Visual.Asset GetAppearanceOverride() => null;
     }
 
     public partial class CurveNode : RenderNode { }
@@ -250,8 +231,6 @@ namespace Autodesk.Revit.DB
         /// When false, an exception from the context ends only the element that raised it.
         /// </summary>
         public bool ShouldStopOnError { get; set; } = true;
-
-        public bool Export2DIncludingAnnotationObjects { get; set; }
 
         public bool IsValidObject => true;
 
@@ -359,7 +338,7 @@ namespace Autodesk.Revit.DB
             FaceNode node = null;
             if (IncludeGeometricObjects)
             {
-                node = new FaceNode(face);
+                node = new FaceNode();
                 if (context.OnFaceBegin(node) != RenderNodeAction.Proceed)
                 {
                     context.OnFaceEnd(node);

@@ -32,7 +32,6 @@ namespace Autodesk.Revit.DB
         public XYZ CrossProduct(XYZ source) => new XYZ(Y * source.Z - Z * source.Y, Z * source.X - X * source.Z, X * source.Y - Y * source.X);
         public double GetLength() => Math.Sqrt(DotProduct(this));
         public double DistanceTo(XYZ source) => Subtract(source).GetLength();
-        public bool IsZeroLength() => GetLength() < 1.0e-9;
 
         public XYZ Normalize()
         {
@@ -100,8 +99,6 @@ namespace Autodesk.Revit.DB
         public XYZ BasisY { get; set; }
         public XYZ BasisZ { get; set; }
 
-        public bool IsIdentity => AlmostEqual(Identity);
-
         public static Transform CreateTranslation(XYZ vector)
         {
             Transform t = Identity;
@@ -168,8 +165,6 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        public double Determinant => BasisX.DotProduct(BasisY.CrossProduct(BasisZ));
-
         public bool AlmostEqual(Transform right)
         {
             return Origin.IsAlmostEqualTo(right.Origin) && BasisX.IsAlmostEqualTo(right.BasisX) && BasisY.IsAlmostEqualTo(right.BasisY) && BasisZ.IsAlmostEqualTo(right.BasisZ);
@@ -218,7 +213,6 @@ namespace Autodesk.Revit.DB
         public Options() { }
 
         public bool ComputeReferences { get; set; }
-        public bool IncludeNonVisibleObjects { get; set; }
         public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
         public View View { get; set; }
     }
@@ -227,7 +221,6 @@ namespace Autodesk.Revit.DB
     {
         public Visibility Visibility { get; set; } = Visibility.Visible;
         public ElementId GraphicsStyleId { get; set; } = ElementId.InvalidElementId;
-        public bool IsElementGeometry => true;
 
         /// <summary>
         /// Points of the object in its own coordinates (host part: for bounding boxes).
@@ -328,19 +321,6 @@ namespace Autodesk.Revit.DB
 
         public ElementId MaterialElementId => PaintMaterialId ?? materialElementId;
 
-        public double Area
-        {
-            get
-            {
-                double area = 0;
-                foreach (PolymeshFacet f in Mesh.GetFacets())
-                {
-                    area += (Mesh.GetPoint(f.V2) - Mesh.GetPoint(f.V1)).CrossProduct(Mesh.GetPoint(f.V3) - Mesh.GetPoint(f.V1)).GetLength() / 2;
-                }
-                return area;
-            }
-        }
-
         public Mesh Triangulate() => new Mesh(Mesh, MaterialElementId);
 
         public Mesh Triangulate(double levelOfDetail) => Triangulate();
@@ -359,7 +339,7 @@ namespace Autodesk.Revit.DB
         public ElementId MaterialElementId { get; }
         public IList<XYZ> Vertices => topology.GetPoints();
         public int NumTriangles => topology.NumberOfFacets;
-        public MeshTriangle get_Triangle(int index) => new MeshTriangle(this, topology.GetFacet(index));
+        public MeshTriangle get_Triangle(int index) => new MeshTriangle(topology.GetFacet(index));
         public IList<XYZ> Normals => topology.GetNormals();
         public int NumberOfNormals => topology.NumberOfNormals;
         public XYZ GetNormal(int index) => topology.GetNormal(index);
@@ -370,17 +350,14 @@ namespace Autodesk.Revit.DB
 
     public partial class MeshTriangle
     {
-        readonly Mesh mesh;
         readonly PolymeshFacet facet;
 
-        internal MeshTriangle(Mesh mesh, PolymeshFacet facet)
+        internal MeshTriangle(PolymeshFacet facet)
         {
-            this.mesh = mesh;
             this.facet = facet;
         }
 
         public uint get_Index(int index) => (uint)facet.GetVertices()[index];
-        public XYZ get_Vertex(int index) => mesh.Vertices[facet.GetVertices()[index]];
     }
 
     public partial class PolymeshFacet
@@ -422,10 +399,8 @@ namespace Autodesk.Revit.DB
             DistributionOfNormals = distributionOfNormals;
         }
 
-        public int NumberOfPoints => points.Count;
         public int NumberOfFacets => facets.Count;
         public int NumberOfNormals => normals.Count;
-        public int NumberOfUVs => uvs.Count;
         public DistributionOfNormals DistributionOfNormals { get; }
 
         public IList<XYZ> GetPoints() => points.ToList();
@@ -435,14 +410,11 @@ namespace Autodesk.Revit.DB
         public XYZ GetPoint(int index) => points[index];
         public PolymeshFacet GetFacet(int index) => facets[index];
         public XYZ GetNormal(int index) => normals[index];
-        public UV GetUV(int index) => uvs[index];
     }
 
     public partial class Curve : GeometryObject
     {
         internal List<XYZ> Tessellation = new List<XYZ>();
-
-        public XYZ GetEndPoint(int index) => index == 0 ? Tessellation[0] : Tessellation[Tessellation.Count - 1];
 
         public IList<XYZ> Tessellate() => Tessellation.ToList();
 
@@ -459,7 +431,6 @@ namespace Autodesk.Revit.DB
         }
 
         public XYZ Origin => Tessellation[0];
-        public XYZ Direction => (Tessellation[1] - Tessellation[0]).Normalize();
     }
 
     public partial class Arc : Curve

@@ -31,7 +31,6 @@ namespace Autodesk.Revit.UI
 
         public UIApplication Application { get; set; }
         public View View { get; set; }
-        public IDictionary<string, string> JournalData { get; set; } = new Dictionary<string, string>();
     }
 
     public partial class ApplicationArray : IEnumerable<IExternalApplication>
@@ -225,11 +224,7 @@ namespace Autodesk.Revit.UI
             }
         }
 
-        public View ActiveGraphicalView => ActiveView;
-
         public IList<UIView> GetOpenUIViews() => openViews.ToList();
-
-        public void RefreshActiveView() { }
     }
 
     public partial class UIView
@@ -258,26 +253,6 @@ namespace Autodesk.Revit.UI
         ComboBoxMember,
         ComboBox,
         TextBox,
-    }
-
-    public enum ContextualHelpType
-    {
-        None,
-        ContextId,
-        ChmFile,
-        Url,
-    }
-
-    public partial class ContextualHelp
-    {
-        public ContextualHelp(ContextualHelpType helpType, string helpPath)
-        {
-            HelpType = helpType;
-            HelpPath = helpPath;
-        }
-
-        public ContextualHelpType HelpType { get; set; }
-        public string HelpPath { get; set; }
     }
 
     public partial class RibbonPanel
@@ -313,8 +288,6 @@ namespace Autodesk.Revit.UI
 
     public abstract partial class RibbonItemData
     {
-        internal ContextualHelp ContextualHelp;
-
         protected RibbonItemData(string name)
         {
             Name = name;
@@ -323,11 +296,6 @@ namespace Autodesk.Revit.UI
         public string Name { get; }
         public string ToolTip { get; set; } = "";
         public string LongDescription { get; set; } = "";
-
-        public void SetContextualHelp(ContextualHelp contextualHelp)
-        {
-            ContextualHelp = contextualHelp;
-        }
 
         internal abstract RibbonItem CreateItem();
     }
@@ -356,17 +324,12 @@ namespace Autodesk.Revit.UI
 
         internal override RibbonItem CreateItem()
         {
-            var button = new PushButton(Name, AssemblyName, ClassName) { ItemText = Text, ToolTip = ToolTip, LongDescription = LongDescription, AvailabilityClassName = AvailabilityClassName };
-            if (ContextualHelp is not null)
-                button.SetContextualHelp(ContextualHelp);
-            return button;
+            return new PushButton(Name, AssemblyName, ClassName) { ItemText = Text, ToolTip = ToolTip, LongDescription = LongDescription, AvailabilityClassName = AvailabilityClassName };
         }
     }
 
     public partial class RibbonItem
     {
-        ContextualHelp contextualHelp;
-
         internal RibbonItem(string name, RibbonItemType itemType)
         {
             Name = name;
@@ -380,13 +343,6 @@ namespace Autodesk.Revit.UI
         public bool Visible { get; set; } = true;
         public string ToolTip { get; set; } = "";
         public string LongDescription { get; set; } = "";
-
-        public void SetContextualHelp(ContextualHelp contextualHelp)
-        {
-            this.contextualHelp = contextualHelp;
-        }
-
-        public ContextualHelp GetContextualHelp() => contextualHelp;
     }
 
     public partial class RibbonButton : RibbonItem

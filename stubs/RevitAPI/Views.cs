@@ -19,8 +19,6 @@ namespace Autodesk.Revit.DB
 
     public partial class View : Element
     {
-        readonly HashSet<ElementId> hiddenCategoryIds = new HashSet<ElementId>();
-
         /// <summary>
         /// Host part: a new view, for Document.AddElement.
         /// </summary>
@@ -30,16 +28,6 @@ namespace Autodesk.Revit.DB
         /// Host part: the setter.
         /// </summary>
         public ViewType ViewType { get; set; } = ViewType.Undefined;
-
-        /// <summary>
-        /// Host part: the setter.
-        /// </summary>
-        public bool IsTemplate { get; set; }
-
-        /// <summary>
-        /// Host part: the setter.
-        /// </summary>
-        public bool CanBePrinted { get; set; } = true;
 
         public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
 
@@ -53,22 +41,12 @@ namespace Autodesk.Revit.DB
             HiddenElementIds.ExceptWith(elementIds);
         }
 
-        public bool GetCategoryHidden(ElementId categoryId) => hiddenCategoryIds.Contains(categoryId);
-
-        public void SetCategoryHidden(ElementId categoryId, bool hide)
-        {
-            if (hide)
-                hiddenCategoryIds.Add(categoryId);
-            else
-                hiddenCategoryIds.Remove(categoryId);
-        }
-
         internal HashSet<ElementId> HiddenElementIds { get; } = new HashSet<ElementId>();
 
         /// <summary>
         /// Whether the view draws the element (of this view's document or, placed by toModel, of
         /// a linked one): an element with geometry or a link, not a type or a view, owned by no
-        /// other view, not hidden, and neither its category nor a parent category hidden.
+        /// other view, and not hidden.
         /// </summary>
         internal virtual bool Shows(Element element, Transform toModel)
         {
@@ -80,11 +58,6 @@ namespace Autodesk.Revit.DB
                 return false;
             if (element.Document == Document && element.IsHidden(this))
                 return false;
-            for (Category category = element.Category; category is not null; category = category.Parent)
-            {
-                if (GetCategoryHidden(category.Id))
-                    return false;
-            }
             return true;
         }
 

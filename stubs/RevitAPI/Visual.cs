@@ -37,9 +37,6 @@ namespace Autodesk.Revit.DB.Visual
 
         public string Name { get; }
         public AssetPropertyType Type { get; }
-        public int NumberOfConnectedProperties => connectedProperties.Count;
-        public AssetProperty GetConnectedProperty(int index) => connectedProperties[index];
-        public IList<AssetProperty> GetAllConnectedProperties() => connectedProperties.ToList();
 
         /// <summary>
         /// The one asset connected to this property (e.g. a texture), or null.
@@ -85,8 +82,6 @@ namespace Autodesk.Revit.DB.Visual
         public Asset(string name) : base(name, AssetPropertyType.APT_Asset) { }
 
         public string Title { get; set; } = "";
-        public string LibraryName { get; set; } = "";
-        public string AssetType => Name;
     }
 
     public partial class AssetPropertyString : AssetProperty
@@ -102,99 +97,14 @@ namespace Autodesk.Revit.DB.Visual
         public string Value { get; set; }
     }
 
-    public partial class AssetPropertyBoolean : AssetProperty
-    {
-        /// <summary>
-        /// Host part.
-        /// </summary>
-        public AssetPropertyBoolean(string name, bool value) : base(name, AssetPropertyType.APT_Boolean)
-        {
-            Value = value;
-        }
-
-        public bool Value { get; set; }
-    }
-
-    public partial class AssetPropertyInteger : AssetProperty
-    {
-        /// <summary>
-        /// Host part.
-        /// </summary>
-        public AssetPropertyInteger(string name, int value) : base(name, AssetPropertyType.APT_Integer)
-        {
-            Value = value;
-        }
-
-        public int Value { get; set; }
-    }
-
-    public partial class AssetPropertyDouble : AssetProperty
-    {
-        /// <summary>
-        /// Host part.
-        /// </summary>
-        public AssetPropertyDouble(string name, double value) : base(name, AssetPropertyType.APT_Double)
-        {
-            Value = value;
-        }
-
-        public double Value { get; set; }
-    }
-
     /// <summary>
     /// Four doubles, for a colour red, green, blue, alpha from 0 to 1.
     /// </summary>
     public partial class AssetPropertyDoubleArray4d : AssetProperty
     {
-        List<double> values;
-
         /// <summary>
         /// Host part.
         /// </summary>
-        public AssetPropertyDoubleArray4d(string name, double v1, double v2, double v3, double v4) : base(name, AssetPropertyType.APT_DoubleArray4d)
-        {
-            values = new List<double> { v1, v2, v3, v4 };
-        }
-
-        public IList<double> GetValueAsDoubles() => values.ToList();
-
-        public Color GetValueAsColor() => new Color(ToByte(values[0]), ToByte(values[1]), ToByte(values[2]));
-
-        public void SetValueAsDoubles(IList<double> value)
-        {
-            values = value.ToList();
-        }
-
-        static byte ToByte(double value) => (byte)Math.Round(Math.Max(0, Math.Min(1, value)) * 255);
-    }
-
-    /// <summary>
-    /// A property whose value is only what is connected to it.
-    /// </summary>
-    public partial class AssetPropertyReference : AssetProperty
-    {
-        /// <summary>
-        /// Host part.
-        /// </summary>
-        public AssetPropertyReference(string name) : base(name, AssetPropertyType.APT_Reference) { }
-    }
-
-    public static partial class Generic
-    {
-        public static string GenericDiffuse => "generic_diffuse";
-        public static string GenericDiffuseImageFade => "generic_diffuse_image_fade";
-        public static string GenericTransparency => "generic_transparency";
-        public static string GenericGlossiness => "generic_glossiness";
-        public static string GenericBumpMap => "generic_bump_map";
-    }
-
-    public static partial class UnifiedBitmap
-    {
-        public static string UnifiedbitmapBitmap => "unifiedbitmap_Bitmap";
-        public static string TextureRealWorldScaleX => "texture_RealWorldScaleX";
-        public static string TextureRealWorldScaleY => "texture_RealWorldScaleY";
-        public static string TextureRealWorldOffsetX => "texture_RealWorldOffsetX";
-        public static string TextureRealWorldOffsetY => "texture_RealWorldOffsetY";
-        public static string TextureWAngle => "texture_WAngle";
+        public AssetPropertyDoubleArray4d(string name, double v1, double v2, double v3, double v4) : base(name, AssetPropertyType.APT_DoubleArray4d) { }
     }
 }
