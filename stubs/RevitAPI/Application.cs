@@ -35,7 +35,6 @@ namespace Autodesk.Revit.ApplicationServices
         public string VersionNumber { get; set; } = "2024";
         public string VersionBuild { get; set; } = "24.0.0.0";
         public string SubVersionNumber { get; set; } = "2024.0";
-        public string VersionName => "Autodesk Revit " + VersionNumber;
         public LanguageType Language { get; set; } = LanguageType.English_USA;
         public string CurrentUsersAddinsDataFolderPath { get; set; } = "";
         public Autodesk.Revit.Creation.Application Create { get; } = new Autodesk.Revit.Creation.Application();
@@ -75,7 +74,6 @@ namespace Autodesk.Revit.ApplicationServices
         public string VersionNumber => application.VersionNumber;
         public string VersionBuild => application.VersionBuild;
         public string SubVersionNumber => application.SubVersionNumber;
-        public string VersionName => application.VersionName;
         public LanguageType Language => application.Language;
         public string CurrentUsersAddinsDataFolderPath => application.CurrentUsersAddinsDataFolderPath;
 

@@ -109,20 +109,12 @@ namespace Autodesk.Revit.UI
             ribbonTabNames.Add(tabName);
         }
 
-        public RibbonPanel CreateRibbonPanel(string panelName) => CreateRibbonPanel(Tab.AddIns, panelName);
-
-        public RibbonPanel CreateRibbonPanel(Tab tab, string panelName) => AddPanel(tab.ToString(), panelName);
-
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
         {
             if (!ribbonTabNames.Contains(tabName))
                 throw new ArgumentException("The tab does not exist.", nameof(tabName));
             return AddPanel(tabName, panelName);
         }
-
-        public List<RibbonPanel> GetRibbonPanels() => GetRibbonPanels(Tab.AddIns);
-
-        public List<RibbonPanel> GetRibbonPanels(Tab tab) => GetRibbonPanels(tab.ToString());
 
         public List<RibbonPanel> GetRibbonPanels(string tabName) => ribbonPanels.Where(p => p.Key == tabName).Select(p => p.Value).ToList();
 
@@ -175,15 +167,7 @@ namespace Autodesk.Revit.UI
 
         public void CreateRibbonTab(string tabName) => uiApplication.CreateRibbonTab(tabName);
 
-        public RibbonPanel CreateRibbonPanel(string panelName) => uiApplication.CreateRibbonPanel(panelName);
-
-        public RibbonPanel CreateRibbonPanel(Tab tab, string panelName) => uiApplication.CreateRibbonPanel(tab, panelName);
-
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName) => uiApplication.CreateRibbonPanel(tabName, panelName);
-
-        public List<RibbonPanel> GetRibbonPanels() => uiApplication.GetRibbonPanels();
-
-        public List<RibbonPanel> GetRibbonPanels(Tab tab) => uiApplication.GetRibbonPanels(tab);
 
         public List<RibbonPanel> GetRibbonPanels(string tabName) => uiApplication.GetRibbonPanels(tabName);
     }
@@ -237,12 +221,6 @@ namespace Autodesk.Revit.UI
         public ElementId ViewId { get; }
     }
 
-    public enum Tab
-    {
-        AddIns,
-        Analyze,
-    }
-
     public enum RibbonItemType
     {
         PushButton,
@@ -277,9 +255,7 @@ namespace Autodesk.Revit.UI
             return item;
         }
 
-        public IList<RibbonItem> AddStackedItems(RibbonItemData item1, RibbonItemData item2) => new List<RibbonItem> { AddItem(item1), AddItem(item2) };
 
-        public IList<RibbonItem> AddStackedItems(RibbonItemData item1, RibbonItemData item2, RibbonItemData item3) => new List<RibbonItem> { AddItem(item1), AddItem(item2), AddItem(item3) };
 
         public void AddSeparator() { }
 
