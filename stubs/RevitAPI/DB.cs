@@ -184,17 +184,11 @@ namespace Autodesk.Revit.DB
         }
 
         /// <summary>
-        /// Paints the face with the material; the face's own material shows again after
-        /// RemovePaint.
+        /// Paints the face with the material.
         /// </summary>
         public void Paint(ElementId elementId, Face face, ElementId materialId)
         {
             face.PaintMaterialId = materialId;
-        }
-
-        public void RemovePaint(ElementId elementId, Face face)
-        {
-            face.PaintMaterialId = null;
         }
 
         /// <summary>
@@ -504,7 +498,6 @@ namespace Autodesk.Revit.DB
         /// <summary>
         /// 0 to 128.
         /// </summary>
-        public int Shininess { get; set; }
 
         /// <summary>
         /// 0 to 100.

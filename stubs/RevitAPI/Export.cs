@@ -180,14 +180,12 @@ namespace Autodesk.Revit.DB
             NodeName = material?.Name ?? "";
             Color = material?.Color ?? new Color(127, 127, 127);
             Transparency = (material?.Transparency ?? 0) / 100.0;
-            Glossiness = material?.Shininess ?? 0;
             Smoothness = material?.Smoothness ?? 0;
         }
 
         public ElementId MaterialId { get; }
         public Color Color { get; }
         public double Transparency { get; }
-        public int Glossiness { get; }
         public int Smoothness { get; }
         public bool IsValidObject => true;
     }

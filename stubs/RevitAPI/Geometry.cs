@@ -441,7 +441,7 @@ namespace Autodesk.Revit.DB
         /// </summary>
         public static Arc Create(XYZ center, double radius, double startAngle, double endAngle, XYZ xAxis, XYZ yAxis)
         {
-            var arc = new Arc { Center = center, Radius = radius };
+            var arc = new Arc();
             int steps = Math.Max(1, (int)Math.Ceiling(Math.Abs(endAngle - startAngle) / (Math.PI / 12)));
             for (int i = 0; i <= steps; i++)
             {
@@ -450,8 +450,5 @@ namespace Autodesk.Revit.DB
             }
             return arc;
         }
-
-        public XYZ Center { get; private set; }
-        public double Radius { get; private set; }
     }
 }

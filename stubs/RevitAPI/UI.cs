@@ -221,18 +221,6 @@ namespace Autodesk.Revit.UI
         public ElementId ViewId { get; }
     }
 
-    public enum RibbonItemType
-    {
-        PushButton,
-        PulldownButton,
-        SplitButton,
-        ToggleButton,
-        RadioButtonGroup,
-        ComboBoxMember,
-        ComboBox,
-        TextBox,
-    }
-
     public partial class RibbonPanel
     {
         readonly List<RibbonItem> items = new List<RibbonItem>();
@@ -306,14 +294,12 @@ namespace Autodesk.Revit.UI
 
     public partial class RibbonItem
     {
-        internal RibbonItem(string name, RibbonItemType itemType)
+        internal RibbonItem(string name)
         {
             Name = name;
-            ItemType = itemType;
         }
 
         public string Name { get; }
-        public RibbonItemType ItemType { get; }
         public string ItemText { get; set; } = "";
         public bool Enabled { get; set; } = true;
         public bool Visible { get; set; } = true;
@@ -323,12 +309,12 @@ namespace Autodesk.Revit.UI
 
     public partial class RibbonButton : RibbonItem
     {
-        internal RibbonButton(string name, RibbonItemType itemType) : base(name, itemType) { }
+        internal RibbonButton(string name) : base(name) { }
     }
 
     public partial class PushButton : RibbonButton
     {
-        internal PushButton(string name, string assemblyName, string className) : base(name, RibbonItemType.PushButton)
+        internal PushButton(string name, string assemblyName, string className) : base(name)
         {
             AssemblyName = assemblyName;
             ClassName = className;
