@@ -126,13 +126,18 @@ namespace ElraLor.LiveSync.Revit
                 if (name != null)
                     return name;
 
-                if (contextNames.TryGetValue(context, out name))
-                    return name;
+                // The load handler runs on whichever thread loads an assembly, so the cache is
+                // locked.
+                lock (contextNames)
+                {
+                    if (contextNames.TryGetValue(context, out name))
+                        return name;
 
-                // Numbering starts at 1, e.g. the third unnamed context seen gets "#3".
-                name = $"Anonymous AssemblyLoadContext #{contextNames.Count + 1} ({context.GetType().FullName})";
-                contextNames[context] = name;
-                return name;
+                    // Numbering starts at 1, e.g. the third unnamed context seen gets "#3".
+                    name = $"Anonymous AssemblyLoadContext #{contextNames.Count + 1} ({context.GetType().FullName})";
+                    contextNames[context] = name;
+                    return name;
+                }
             }
 
             foreach (AssemblyLoadContext context in AssemblyLoadContext.All)

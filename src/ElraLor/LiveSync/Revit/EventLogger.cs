@@ -119,8 +119,8 @@ namespace ElraLor.LiveSync.Revit
                 case ConsoleColor.DarkBlue:     return 34;
                 case ConsoleColor.DarkMagenta:  return 35;
                 case ConsoleColor.DarkCyan:     return 36;
-                case ConsoleColor.DarkGray:     return 37;
-                case ConsoleColor.Gray:         return 90;
+                case ConsoleColor.DarkGray:     return 90;
+                case ConsoleColor.Gray:         return 37;
                 case ConsoleColor.Red:          return 91;
                 case ConsoleColor.Green:        return 92;
                 case ConsoleColor.Yellow:       return 93;

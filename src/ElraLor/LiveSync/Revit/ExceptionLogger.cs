@@ -55,10 +55,10 @@ namespace ElraLor.LiveSync.Revit
             try
             {
                 // On the main thread, exceptions are logged only when this add-in is the active
-                // one or after Dispose.
+                // one and the logger is not disposed.
                 if (Thread.CurrentThread == mainThread)
                 {
-                    if(!isDisposed && m_app.ActiveAddInId?.GetGUID() != lorderoGuid)
+                    if(isDisposed || m_app.ActiveAddInId?.GetGUID() != lorderoGuid)
                     return;
                 }
                 else if (!isInsideLorderoCode.Value)

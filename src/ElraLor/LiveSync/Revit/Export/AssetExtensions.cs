@@ -211,7 +211,7 @@ public static class AssetExtensions
   public static AssetProperty Get( this AssetProperties asset, string propertyName, string? alias )
   {
     // Tries the primary name first and the alias only when that lookup returns null.
-    return asset.FindByName( propertyName ) ?? asset.FindByName( alias );
+    return asset.FindByName( propertyName ) ?? ( alias != null ? asset.FindByName( alias ) : null );
   }
 
   public static bool AsBoolean( this AssetProperty property )

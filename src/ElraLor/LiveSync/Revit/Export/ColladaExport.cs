@@ -242,6 +242,9 @@ public class ColladaExport
 			};
 			imageOptions.SetViewsAndSheets([view.Id]);
 			document.ExportImage(imageOptions);
+			// The empty file from GetTempFileName is not the image; it is removed before the
+			// path is replaced.
+			m_fileProvider.GetFileInfo(path).Delete();
 			// Revit appends its own per-view name to the given file path and adds ".png", so the
 			// real output path is rebuilt the same way.
 			path = Path.Combine(Path.GetDirectoryName(path) ?? string.Empty, Path.GetFileNameWithoutExtension(path) + ImageExportOptions.GetFileName(document, view.Id) + ".png");

@@ -47,11 +47,11 @@ public class LiveSyncLoggingSource
     {
         return level switch
         {
-            LoggerLevel.LOGGER_CRITICAL_ERROR => LogLevel.Information,
-            LoggerLevel.LOGGER_ERROR => LogLevel.Information,
-            LoggerLevel.LOGGER_WARNING => LogLevel.Error,
-            LoggerLevel.LOGGER_INFO => LogLevel.Warning,
-            LoggerLevel.LOGGER_DEBUG => LogLevel.Information,
+            LoggerLevel.LOGGER_CRITICAL_ERROR => LogLevel.Critical,
+            LoggerLevel.LOGGER_ERROR => LogLevel.Error,
+            LoggerLevel.LOGGER_WARNING => LogLevel.Warning,
+            LoggerLevel.LOGGER_INFO => LogLevel.Information,
+            LoggerLevel.LOGGER_DEBUG => LogLevel.Debug,
             LoggerLevel.LOGGER_TRACE => LogLevel.Trace,
             _ => LogLevel.Information
         };

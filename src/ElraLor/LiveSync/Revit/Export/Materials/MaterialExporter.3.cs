@@ -135,7 +135,7 @@ namespace ElraLor.LiveSync.Revit.Export.Materials
                     matData.AddKeyword("chrome");
                     break;
                 case MetalType.Copper:
-                    matData.AddKeyword("cooper");
+                    matData.AddKeyword("copper");
                     break;
                 case MetalType.Brass:
                     matData.AddKeyword("brass");
@@ -280,7 +280,7 @@ namespace ElraLor.LiveSync.Revit.Export.Materials
 
             // The mirror is a fully reflective metal with zero roughness. Its albedo comes from
             // the mirror tint, which defaults to white.
-            matApp.SurfaceType = "Generic";
+            matApp.SurfaceType = MaterialAsset.TypeMetal;
             matApp.Alpha = 1.0;
             matApp.Roughness = 0.0;
             matApp.Reflectiveness = 1.0;

@@ -376,7 +376,7 @@ public partial class MaterialExporter
                 materialData.AddKeyword("semi-gloss");
                 break;
             case HardwoodFinishType.Satin:
-                materialData.AddKeyword("unfinished");
+                materialData.AddKeyword("satin");
                 break;
         }
 
