@@ -91,7 +91,7 @@ namespace LiveSyncAPI
             try
             {
                 RegistryKey hKey = Registry.CurrentUser.CreateSubKey("Software\\ElraLor\\LiveConnections");
-                hKey.DeleteValue(name);
+                hKey.DeleteValue(name, false);
                 hKey.Close();
             }
             catch (Exception)
@@ -458,17 +458,12 @@ namespace LiveSyncAPI
         }
 
         /// <summary>
-        /// Gives the lock only when no process holds it. This is a read then a write, not an atomic
-        /// compare, and waitTimeUs is not used.
+        /// Gives the lock only when no process holds it, in one atomic compare on the shared header.
+        /// waitTimeUs is not used.
         /// </summary>
         public virtual bool SetBusy(uint waitTimeUs = MaxWaitTimeInUs)
         {
-            if (pHeader.Busy == 0)
-            {
-                pHeader.Busy = currentProcessID;
-                return true;
-            }
-            return false;
+            return pHeader.TrySetBusy(currentProcessID);
         }
 
         public virtual void ClearBusy()
@@ -928,7 +923,8 @@ namespace LiveSyncAPI
                 pBlockStats.JsonBufferSize = bufferSize;
             }
             else {
-                if (pBlockStats.JsonBufferSize < tmp) {
+                // The text and its '\0' must fit, so a buffer of just the text's size is made again.
+                if (pBlockStats.JsonBufferSize <= tmp) {
                     DeleteBuffer(pBlockStats.JsonBufferId);
                     pBlockStats.JsonBufferId = CreateBuffer(pBlockStats.BlockId, bufferSize);
                     pBlockStats.JsonBufferSize = bufferSize;
@@ -937,10 +933,9 @@ namespace LiveSyncAPI
 
             MemoryMappedViewAccessor view = OpenBuffer(pBlockStats.JsonBufferId);
             if (view != null) {
-                char[] chars = jsonString.ToCharArray();
-                // The chars are written with no terminator; a shorter string leaves old bytes
-                // after it. GetStatsString cuts at the first '\0', so it depends on a zero coming
-                // after the text.
+                // The text ends with a '\0', where GetStatsString cuts, so the bytes of a longer
+                // earlier text after it are not read.
+                char[] chars = (jsonString + '\0').ToCharArray();
                 view.WriteArray(0, chars, 0, chars.Count());
             }
         }

@@ -230,6 +230,25 @@ namespace LiveSyncAPI
 			set { Write((uint)HeaderStructOfs.busy, value); }				
 		}
 
+		/// <summary>
+		/// Writes id into Busy only while Busy is 0, in one atomic step on the shared memory, so
+		/// two processes cannot both take it.
+		/// </summary>
+		public unsafe bool TrySetBusy(uint id)
+		{
+			byte* p = null;
+			pView.SafeMemoryMappedViewHandle.AcquirePointer(ref p);
+			try
+			{
+				int* busy = (int*)(p + pView.PointerOffset + dataOffset + (uint)HeaderStructOfs.busy);
+				return Interlocked.CompareExchange(ref *busy, (int)id, 0) == 0;
+			}
+			finally
+			{
+				pView.SafeMemoryMappedViewHandle.ReleasePointer();
+			}
+		}
+
 		public uint BufferSizeInBytes
 		{
 			get { return Read((uint)HeaderStructOfs.bufferSizeInBytes); }
@@ -972,7 +991,8 @@ namespace LiveSyncAPI
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            // From the scalar fields that Equals compares, so equal cameras share a hash.
+            return (type, name, fov, near, far, width, height).GetHashCode();
         }
 
         		

@@ -52,6 +52,28 @@ namespace RevitExporter.Tests
             Assert.Equal("{\"toolName\":\"Revit+2024\",\"vertexCount\":3}", stats);
         }
 
+        /// <summary>
+        /// The stats buffer is kept while the text fits: a shorter text after a longer one, and a
+        /// text of just the buffer's size, which needs a new buffer for its terminator.
+        /// </summary>
+        [Theory]
+        [InlineData("1")]
+        [InlineData("123456789012345678901234")]
+        public void StatsReadBackAsTheLastTextSent(string value)
+        {
+            string name = NewName();
+            using var server = new LiveConnection();
+            server.Create(name, 16);
+            server.SendStats(new Dictionary<string, Tuple<JsonDataType, string>> { { "a", Tuple.Create(JsonDataType.Integer, "123456789") } });
+            server.SendStats(new Dictionary<string, Tuple<JsonDataType, string>> { { "a", Tuple.Create(JsonDataType.Integer, value) } });
+
+            using var reader = new LiveConnection();
+            reader.Open(name);
+            string stats = "";
+            reader.GetStatsString(ref stats);
+            Assert.Equal("{\"a\":" + value + "}", stats);
+        }
+
         [Fact]
         public void DeleteBlockFreesItsSlotAndBuffers()
         {
