@@ -604,11 +604,11 @@ namespace RevitExporter {
             sceneManager?.SetLinkUID(currentElementUID);
 
             // Later UIDs use the linked document's hash until OnLinkEnd pops it and reselects the
-            // parent.
+            // parent. A link without a document fails there and is skipped.
             documentStack.Push(node.GetDocument());
-            SelectCurrentDocument();
 
             try {
+                SelectCurrentDocument();
                 transformationStack.Push(transformationStack.Peek().Multiply(node.GetTransform()));
             }
             catch (Exception) {

@@ -300,6 +300,9 @@ namespace RevitExporter
 		{
 			// Apila el documento relacionado y actualiza la base (la máscara de bits)
 			documentStack.Push(node.GetDocument());
+			// A link whose model is not loaded has no elements to list.
+			if (node.GetDocument() == null)
+				return Autodesk.Revit.DB.RenderNodeAction.Skip;
 			// Recomputed after every push and pop, so ids inside a link are keyed by the linked
 			// document.
 			SelectCurrentDocument();

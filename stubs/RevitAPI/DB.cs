@@ -399,18 +399,19 @@ namespace Autodesk.Revit.DB
         readonly Document linkDocument;
 
         /// <summary>
-        /// Host part: links the document (which becomes IsLinked) under the transform.
+        /// Host part: links the document (which becomes IsLinked) under the transform; null is a
+        /// link whose model is not loaded.
         /// </summary>
         public RevitLinkInstance(Document linkDocument, Transform transform)
         {
             this.linkDocument = linkDocument;
             this.transform = transform;
-            linkDocument.IsLinked = true;
+            linkDocument?.IsLinked = true;
         }
 
         public Document GetLinkDocument() => linkDocument;
 
-        internal override IEnumerable<XYZ> GetModelPoints() => linkDocument.Elements.Where(e => !(e is ElementType)).SelectMany(e => e.GetModelPoints()).Select(transform.OfPoint);
+        internal override IEnumerable<XYZ> GetModelPoints() => (linkDocument?.Elements ?? []).Where(e => !(e is ElementType)).SelectMany(e => e.GetModelPoints()).Select(transform.OfPoint);
 
         internal override void OnAdded()
         {

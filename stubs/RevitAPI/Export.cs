@@ -290,7 +290,7 @@ namespace Autodesk.Revit.DB
                 if (element is RevitLinkInstance link)
                 {
                     var node = new LinkNode(link);
-                    if (context.OnLinkBegin(node) == RenderNodeAction.Proceed)
+                    if (context.OnLinkBegin(node) == RenderNodeAction.Proceed && link.GetLinkDocument() != null)
                         completed = ExportElements(view, link.GetLinkDocument(), toModel.Multiply(link.GetTotalTransform()));
                     context.OnLinkEnd(node);
                 }

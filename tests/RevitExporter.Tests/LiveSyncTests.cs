@@ -28,8 +28,8 @@ namespace RevitExporter.Tests
         readonly LiveConnection reader = new LiveConnection();
 
         /// <summary>
-        /// Two brick walls, a mirrored glass window, a linked model with a brick wall, a steel
-        /// beam and a decal. The brick texture is found through Revit.ini.
+        /// Two brick walls, a mirrored glass window, a linked model with a brick wall, a link whose
+        /// model is not loaded, a steel beam and a decal. The brick texture is found through Revit.ini.
         /// </summary>
         public LiveSyncTests()
         {
@@ -61,6 +61,7 @@ namespace RevitExporter.Tests
 
             TestModel.AddBox(linkDoc, new Wall(), BuiltInCategory.OST_Walls, Material.Create(linkDoc, "Brick"), new XYZ(0, 10, 0), new XYZ(10, 11, 10));
             doc.AddElement(new RevitLinkInstance(linkDoc, Transform.CreateTranslation(new XYZ(0, 5, 0))));
+            doc.AddElement(new RevitLinkInstance(null, Transform.Identity));
             beam = TestModel.AddBox(doc, new Element(), BuiltInCategory.OST_StructuralFraming, steel, new XYZ(0, 0, 10), new XYZ(30, 1, 11));
 
             var decalType = doc.AddElement(new ElementType { Name = "Logo", FamilyName = "Decal" });
