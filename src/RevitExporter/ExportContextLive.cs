@@ -310,20 +310,23 @@ namespace RevitExporter {
             var instance = geometryObject as GeometryInstance;
             if (instance != null) {
                 // Nested instances compose onto the current transform, and popping afterwards
-                // restores it for sibling objects.
+                // restores it for sibling objects, also when a nested object throws.
                 transformationStack.Push(transformationStack.Peek().Multiply(instance.Transform));
-                GeometryElement instanceGeometry = instance.GetSymbolGeometry();
-                if (instanceGeometry != null) {
-                    foreach (GeometryObject obj in instanceGeometry)
-                    {
-                        if (obj != null)
+                try {
+                    GeometryElement instanceGeometry = instance.GetSymbolGeometry();
+                    if (instanceGeometry != null) {
+                        foreach (GeometryObject obj in instanceGeometry)
                         {
-                            ExportGeometryObject(obj);
+                            if (obj != null)
+                            {
+                                ExportGeometryObject(obj);
+                            }
                         }
                     }
                 }
-
-                transformationStack.Pop();
+                finally {
+                    transformationStack.Pop();
+                }
                 return;
             }
 

@@ -22,7 +22,7 @@ namespace RevitExporter
 		public override string ToString()
 		{
 			return string.Format("\"{0}\" v({1}.{2}.{3}.{4}): {5}",
-				displayName, version.major, version.minor, version.build, version.revision, path);
+				displayName, version.major, version.minor, version.revision, version.build, path);
 		}
 	}
 
@@ -243,7 +243,7 @@ namespace RevitExporter
 						displayName.IndexOf("VIEWER") == -1)
 					{
 						LorderoVersion readVersion = new LorderoVersion(
-							Regex.Replace(childVersionKey.GetValue("DisplayVersion") as string, @"[^0-9.]", ""));
+							Regex.Replace(childVersionKey.GetValue("DisplayVersion") as string ?? "", @"[^0-9.]", ""));
 
 						if (displayName.IndexOf("TRIAL") == -1)
 						{
@@ -305,17 +305,17 @@ namespace RevitExporter
 					{
 						// Get the install location for this version
 						LorderoVersion readVersion = new LorderoVersion(
-							Regex.Replace(childVersionKey.GetValue("DisplayVersion") as string, @"[^0-9.]", ""));
+							Regex.Replace(childVersionKey.GetValue("DisplayVersion") as string ?? "", @"[^0-9.]", ""));
 
 						if (version == readVersion)
 						{
 							if (displayName.IndexOf("TRIAL") != -1)
 							{
-								trialLocation = childVersionKey.GetValue("InstallLocation") as string;
+								trialLocation = childVersionKey.GetValue("InstallLocation") as string ?? "";
 							}
 							else
 							{
-								exactLocation = childVersionKey.GetValue("InstallLocation") as string;
+								exactLocation = childVersionKey.GetValue("InstallLocation") as string ?? "";
 								// A commercial match ends the search, while a trial match keeps
 								// looking in case a commercial install shares the same version.
 								break;
@@ -360,7 +360,7 @@ namespace RevitExporter
 					if (displayName.IndexOf("LORDERO") != -1 &&
 						displayName.IndexOf("VIEWER") == -1)
 					{
-						string displayVersion = childVersionKey.GetValue("DisplayVersion") as string;
+						string displayVersion = childVersionKey.GetValue("DisplayVersion") as string ?? "";
 						displayVersion = Regex.Replace(displayVersion, @"[^0-9.]", "");
 						LorderoVersionInfo ver = new LorderoVersionInfo();
 

@@ -247,9 +247,6 @@ namespace RevitExporter
         /// <param name="uiDoc">Current Revit document</param>
         public void StartConnection(UIDocument uiDoc)
         {
-            // Stored before validation, so it stays set even when a check below returns early.
-            uiDocument = uiDoc; // save current UIDocument
-
             // get current document and its ID
             Document doc = uiDoc.Document;
             // The Document hash code is the key for liveDocuments and delayedElements. The command
@@ -296,6 +293,10 @@ namespace RevitExporter
                     // the last start take effect.
                     liveOptions.LoadFromRegistry();
 
+                    // Stored only once the checks passed, so a refused document leaves the
+                    // connected one current.
+                    uiDocument = uiDoc; // save current UIDocument
+
                     // remove selection
                     RemoveSelection();
 
@@ -330,6 +331,9 @@ namespace RevitExporter
                     // The exporter report from a partially started document is appended to the
                     // error text.
                     string raport = (liveDocument != null) ? liveDocument.GetExporterRaport() : "";
+                    // A partly started document is torn down, so its connection does not stay open.
+                    liveDocument?.Stop(true);
+                    RestoreSelection();
                     // Removal of a key that was never added is a no-op.
                     liveDocuments.Remove(docId);
                     MessageBox.Show(string.Format("Error initializing document \"{0}\"\nDescription: {1}{2}", doc.Title, ex.Message, raport), resources.ProductPresentationNames.PLUGIN_PRODUCT_NAME_NORMALIZED, MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -337,6 +341,8 @@ namespace RevitExporter
             }
             else
             {
+                uiDocument = uiDoc; // save current UIDocument
+
                 // remove selection
                 RemoveSelection();
 

@@ -17,8 +17,10 @@ namespace RevitExporter.Tests
             string name = "test-" + Guid.NewGuid().ToString("N");
             using var key = Registry.LocalMachine.CreateSubKey(Uninstall + "\\" + name);
             key.SetValue("DisplayName", displayName);
-            key.SetValue("DisplayVersion", version);
-            key.SetValue("InstallLocation", location);
+            if (version != null)
+                key.SetValue("DisplayVersion", version);
+            if (location != null)
+                key.SetValue("InstallLocation", location);
             keys.Add(name);
         }
 
@@ -62,6 +64,22 @@ namespace RevitExporter.Tests
             Install("Lordero 9 Trial", "9.1", "/opt/lorderotrial/");
             Assert.True(LorderoVersion.GetNewestLorderoInstalled() == new LorderoVersion("9.1"));
             Assert.Equal("", LorderoVersion.GetLorderoPath(new LorderoVersion("7.0")));
+        }
+
+        /// <summary>
+        /// An entry without a version reads as none, one without a location has no path.
+        /// </summary>
+        [Fact]
+        public void EntriesWithoutVersionOrLocationAreStillRead()
+        {
+            Install("Lordero Pro", null, "/opt/lorderonone/");
+            Install("Lordero Pro", "9.2", null);
+            Install("Lordero 9 Trial", "9.3", null);
+
+            Assert.True(LorderoVersion.GetNewestLorderoInstalled() == new LorderoVersion("9.2"));
+            Assert.Equal("", LorderoVersion.GetLorderoPath(new LorderoVersion("9.2")));
+            Assert.Equal("", LorderoVersion.GetLorderoPath(new LorderoVersion("9.3")));
+            Assert.Contains(LorderoVersion.GetInstalledVersions(), i => i.path == "/opt/lorderonone/" && i.version.IsEmpty());
         }
 
         [Fact]

@@ -167,6 +167,20 @@ namespace RevitExporter.Tests
             Assert.Equal(0u, camera.SyncEnabled);
         }
 
+        /// <summary>
+        /// A second document that is refused leaves the camera synced from the connected one.
+        /// </summary>
+        [Fact]
+        public void RefusedSecondDocumentLeavesTheConnectedOneSynced()
+        {
+            Start();
+            var unsaved = new Document("draft", "", doc.Application);
+            uiApp.ActivateDocument(unsaved).ActiveView = unsaved.AddElement(new Autodesk.Revit.DB.View { Name = "Level 1", ViewType = ViewType.FloorPlan });
+            Assert.Equal(new[] { "Lordero LiveSync - Save project first" }, Click("LiveSyncStart"));
+            uiApp.RaiseIdling();
+            Assert.Equal(1u, reader.GetBlocks<BlockView>((uint)BlockType.viewSync).Single().SyncEnabled);
+        }
+
         [Fact]
         public void ActivatingAnother3DViewRebindsAndClosingTheDocumentStops()
         {
