@@ -106,10 +106,10 @@ namespace RevitExporter
             // Blocks interaction with the view while the export runs.
             RevitWindowUtility.EnableViewWindow(false);
 
+            string fileNamePNG = "";
             try
             {
                 // export texture thumbnail
-                string fileNamePNG = "";
                 try
                 {
                         // A MainView3D that is not a View3D throws here and is caught below,
@@ -136,6 +136,9 @@ namespace RevitExporter
 
                         imageExportOptions.SetViewsAndSheets(views);
                         document.ExportImage(imageExportOptions);
+                        // The empty file from GetTempFileName is not the image; it is removed
+                        // before the name is rebuilt.
+                        File.Delete(fileNamePNG);
 
                         // ExportImage appends the view's file name to the base path, so the real
                         // PNG path is rebuilt here; if it is missing, the export continues without
@@ -166,16 +169,18 @@ namespace RevitExporter
 
                 // write the exported file
                 exportContextExport.WriteFile(fileNamePNG);
-
-                // Clean up temporary PNG
-                if (fileNamePNG != "" && File.Exists(fileNamePNG))
-                    File.Delete(fileNamePNG);
             }
             catch (Exception e)
             {
                 // Appends the context's collected error report to the message shown to the user.
                 string errorText = exportContextExport != null ? exportContextExport.GetExceptionRaport() : "";
                 System.Windows.Forms.MessageBox.Show(string.Format("Error exporting document \"{0}\"\nDescription: {1}{2}", document.Title, e.Message, errorText), "Lordero Collada exporter", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
+            finally
+            {
+                // Clean up temporary PNG
+                if (fileNamePNG != "" && File.Exists(fileNamePNG))
+                    File.Delete(fileNamePNG);
             }
 
             // Not inside a finally block, so an exception thrown from the catch block would leave

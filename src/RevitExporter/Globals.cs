@@ -448,6 +448,8 @@ namespace RevitExporter
 		public static long[] HashVertices(MeshInfo mesh)
 		{
 			long[] hashVector;
+			System.Runtime.InteropServices.GCHandle handle = default;
+			IntPtr sourceBuffer = IntPtr.Zero;
 
 			try
 			{
@@ -456,13 +458,13 @@ namespace RevitExporter
 
 				// Pinned so that HashData can write each vertex hash straight into the managed
 				// array through its address.
-				System.Runtime.InteropServices.GCHandle handle = System.Runtime.InteropServices.GCHandle.Alloc(hashVector, System.Runtime.InteropServices.GCHandleType.Pinned);
+				handle = System.Runtime.InteropServices.GCHandle.Alloc(hashVector, System.Runtime.InteropServices.GCHandleType.Pinned);
 
 				// Each vertex packs three position floats, three normal floats and two uv floats,
 				// which is 32 bytes.
 				int vertexDefSize = 8 * sizeof(float);
 				IntPtr sourceMemory = handle.AddrOfPinnedObject();
-				IntPtr sourceBuffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(vertexDefSize);
+				sourceBuffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(vertexDefSize);
 
 				for (int i = 0; i < vertexCount; i++)
 				{
@@ -484,14 +486,18 @@ namespace RevitExporter
 				// The source and destination are the same pinned array, so this copy leaves the
 				// contents unchanged.
 				System.Runtime.InteropServices.Marshal.Copy(sourceMemory, hashVector, 0, vertexCount);
-
-				handle.Free();
-				System.Runtime.InteropServices.Marshal.FreeHGlobal(sourceBuffer);
 			}
 			catch (Exception ex)
 			{
 				System.Diagnostics.Trace.WriteLine(string.Format("LiveSyncUtils::HashVertices(): {0}\n{1}", ex.Message, ex.StackTrace));
 				hashVector = null;
+			}
+			finally
+			{
+				// Released also when a vertex throws, so the array is not left pinned.
+				if (handle.IsAllocated)
+					handle.Free();
+				System.Runtime.InteropServices.Marshal.FreeHGlobal(sourceBuffer);
 			}
 			return hashVector;
 		}
