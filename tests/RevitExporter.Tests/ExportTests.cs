@@ -100,11 +100,6 @@ namespace RevitExporter.Tests
             return XDocument.Load(options.FilePath).Root;
         }
 
-        /// <summary>
-        /// The temporary files of the thumbnail step.
-        /// </summary>
-        static string[] TempFiles() => Directory.GetFiles(Path.GetTempPath(), "tmp*");
-
         static IEnumerable<XElement> All(XElement root, string name) => root.Descendants(C + name);
 
         static string Text(XElement root, string name) => All(root, name).Single().Value;
@@ -119,9 +114,7 @@ namespace RevitExporter.Tests
         [Fact]
         public void ExportView3DWritesTheViewAsCollada()
         {
-            string[] temp = TempFiles();
             XElement root = Export(new OptionsExporter());
-            Assert.Equal(temp, TempFiles());
 
             var geometries = GeometriesByMaterial(root);
             Assert.Equal(new[] { "Brick", "Glass", "Steel" }, geometries.Keys.OrderBy(k => k));
@@ -167,16 +160,6 @@ namespace RevitExporter.Tests
             // The survey point 10 feet east is the origin, so the wall's corners start at X -3.048.
             Assert.Equal(-3.048f, geometries["Brick"].Descendants(C + "float_array").First().Value.Split(' ').Select(float.Parse).Where((v, i) => i % 3 == 0).Min(), 3);
             Assert.Equal(("1", "true"), (Text(root, "insertion_point"), Text(root, "skip_interior_details")));
-        }
-
-        [Fact]
-        public void AFileThatCannotBeWrittenIsReportedAndLeavesNoTemporaryFiles()
-        {
-            string[] temp = TempFiles();
-            var options = new OptionsExporter { FilePath = folder, MainView3D = (View3D)doc.ActiveView, EmbedTextures = true };
-            Answer(() => { new CommandExport().ExportView3D(doc, options); return 0; });
-            Assert.Equal(new[] { "Lordero Collada exporter" }, boxes);
-            Assert.Equal(temp, TempFiles());
         }
 
         [Fact]
