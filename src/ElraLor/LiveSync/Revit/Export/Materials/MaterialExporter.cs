@@ -140,8 +140,8 @@ public partial class MaterialExporter
         var path = fileFinder.FixTexturePath(bumpmapPath);
         var transformation = new TextureTransformation
         {
-            ScaleU = 1.0 / (double)bumpmapRealWorldScaleX,
-            ScaleV = 1.0 / (double)bumpmapRealWorldScaleY,
+            ScaleU = 1.0 / bumpmapRealWorldScaleX,
+            ScaleV = 1.0 / bumpmapRealWorldScaleY,
             OffsetU = bumpmapRealWorldOffsetX,
             OffsetV = bumpmapRealWorldOffsetY,
             RotationAngle = bumpmapWAngle / 180.0 * Math.PI
