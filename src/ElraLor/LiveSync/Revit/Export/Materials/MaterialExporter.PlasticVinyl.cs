@@ -43,8 +43,8 @@ namespace ElraLor.LiveSync.Revit.Export.Materials
 
             var bumpMap = GetHeightTexture(appearance.Get(PlasticVinyl.PlasticvinylBumpMap), bumpAmount);
 
-            var pattern = (int)(appearance.Get(PlasticVinyl.PlasticvinylPattern)?.AsEnum<PlasticvinylPatternType>()
-                            ?? PlasticvinylPatternType.None);
+            var pattern = appearance.Get(PlasticVinyl.PlasticvinylPattern)?.AsEnum<PlasticvinylPatternType>()
+                            ?? PlasticvinylPatternType.None;
 
             var patternAmount = appearance.Get(PlasticVinyl.PlasticvinylPatternAmount)?.AsDouble()
                             ?? 0.25;
@@ -81,7 +81,7 @@ namespace ElraLor.LiveSync.Revit.Export.Materials
 
             // A custom pattern claims the normal slot first; a custom bump replaces it only when
             // its amount is strictly greater, so equal amounts keep the pattern.
-            if (pattern == (int)PlasticvinylPatternType.Custom)
+            if (pattern == PlasticvinylPatternType.Custom)
             {
                 SetNormalMap(materialAppearance, patternMap);
 
