@@ -24,7 +24,7 @@ public partial class MaterialExporter
         var ior = appearance.Get(AdvancedTransparent.TransparentIor)?.AsDouble();
         var distance = appearance.Get(AdvancedTransparent.TransparentDistance)?.AsDistance();
 
-        var (roughness, aniso) = GetDoubleOrTexture(appearance.Get(AdvancedTransparent.SurfaceRoughness)) ?? (0.2, null);
+        var (roughness, roughnessMap) = GetDoubleOrTexture(appearance.Get(AdvancedTransparent.SurfaceRoughness)) ?? (0.2, null);
 
         if (texture is not null)
         {
@@ -39,7 +39,7 @@ public partial class MaterialExporter
             material.AlbedoColor = color;
         }
 
-        if (aniso is not null)
+        if (roughnessMap is not null)
         {
             material.Alpha = 0.1f;
         }

@@ -276,7 +276,7 @@ namespace ElraLor.LiveSync.Revit.Export.Materials
             var matApp = matData.Appearance;
 
             var mirrorColorByObject = appearance.Get(Mirror.MirrorColorByObject)?.AsBoolean(); // Revit 2024
-            var (tintcolor, tintColorMap) = GetColorOrTexture(appearance.Get(Mirror.MirrorTintcolor)) ?? (Vector3.One, null);
+            var (mirrorTintColor, tintColorMap) = GetColorOrTexture(appearance.Get(Mirror.MirrorTintcolor)) ?? (Vector3.One, null);
 
             // The mirror is a fully reflective metal with zero roughness. Its albedo comes from
             // the mirror tint, which defaults to white.
@@ -292,7 +292,7 @@ namespace ElraLor.LiveSync.Revit.Export.Materials
             }
             else
             {
-                matApp.AlbedoColor = tintcolor;
+                matApp.AlbedoColor = mirrorTintColor;
             }
 
             // The render-material tint is applied on top of the mirror tint, so the two multiply

@@ -40,9 +40,9 @@ public partial class MaterialExporter {
         // Item1 and Item2 go to SetReflectivity and Item3 is a gloss value, stored as roughness 1
         // - gloss (gloss 0.8 gives roughness 0.2). A finish and application pair with no entry
         // keeps the roughness and reflectivity set by ImportFromRenderMaterial.
-        if (WallPaintProperties.TryGetValue((wallpaintFinish, wallpaintApplication), out var thr)) {
-            materialAppearance.Roughness = 1.0 - thr.Item3;
-            SetReflectivity(materialAppearance, thr.Item1, thr.Item2);
+        if (WallPaintProperties.TryGetValue((wallpaintFinish, wallpaintApplication), out var parameters)) {
+            materialAppearance.Roughness = 1.0 - parameters.Item3;
+            SetReflectivity(materialAppearance, parameters.Item1, parameters.Item2);
         }
 
         // Normal map
