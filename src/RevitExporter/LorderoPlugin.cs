@@ -29,8 +29,7 @@ namespace RevitExporter
         {
             get
             {
-                string codeBase = Assembly.GetExecutingAssembly().Location;
-                return codeBase;
+                return Assembly.GetExecutingAssembly().Location;
             }
         }
 
