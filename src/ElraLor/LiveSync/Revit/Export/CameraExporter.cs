@@ -140,14 +140,14 @@ public class CameraExporter
 						var right = crop[1];
 	
 						var position = perspective.Position;
-						var matrix = perspective.Direction;
+						var direction = perspective.Direction;
 						var up = perspective.Up;
 	
 						// distance from the camera to the top/bottom of the crop (the same for both)
-						var dist = Vector3.Dot(matrix, right - position);
+						var dist = Vector3.Dot(direction, right - position);
 	
 						// a point corresponding to the right corner, but on the camera forward vector
-						var newZero = position + (dist * matrix);
+						var newZero = position + (dist * direction);
 						// up vectors from the camera and the corner
 						var upFromCam = Vector3.Dot(up, right - newZero);
 						// The sum of the corner offsets along up is the height of the crop at
