@@ -179,13 +179,13 @@ public class CameraExporter
 						// diagonal onto it and onto up gives width and height. Abs keeps both
 						// positive whatever the order of the corners.
 						var cross = Vector3.Cross(direction, up);
-						var product1 = Math.Abs(Vector3.Dot(deltaPos, up));
-						var product2 = Math.Abs(Vector3.Dot(deltaPos, cross));
+						var height = Math.Abs(Vector3.Dot(deltaPos, up));
+						var width = Math.Abs(Vector3.Dot(deltaPos, cross));
 	
 						return orthogonal with
 						{
 							Position = position,
-							OrthogonalSize = new(x: (float)product2, y: (float)product1),
+							OrthogonalSize = new(x: (float)width, y: (float)height),
 						};
 					}
 				}
