@@ -185,7 +185,7 @@ public class CameraExporter
 						return orthogonal with
 						{
 							Position = position,
-							OrthogonalSize = new(x: (float)width, y: (float)height),
+							OrthogonalSize = new(x: width, y: height),
 						};
 					}
 				}
