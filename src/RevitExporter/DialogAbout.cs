@@ -37,12 +37,12 @@ namespace RevitExporter
             if (LorderoPlugin.IsNewerPluginAvailable)
             {
                 AddLabel("A newer version of the plugin is available.");
-                AddLink("Download it", LorderoPlugin.URL_PUGIN_DOWNLOAD);
+                AddLink("Download it", LorderoPlugin.URL_PLUGIN_DOWNLOAD);
             }
 
             AddLink("Website", LorderoPlugin.URL_LORDERO_WWW);
             AddLink("Free trial", LorderoPlugin.URL_LORDERO_TRIAL);
-            AddLink("Support", LorderoPlugin.URL_PUGIN_SUPPORT);
+            AddLink("Support", LorderoPlugin.URL_PLUGIN_SUPPORT);
 
             Button ok = new Button { Text = "OK", DialogResult = DialogResult.OK };
             content.Controls.Add(ok);

@@ -105,12 +105,12 @@ namespace RevitExporter
         /// <summary>
         /// Returns plugin support website address
         /// </summary>
-        public static string URL_PUGIN_SUPPORT { get { return "https://www.vendor.example/support.html"; } }
+        public static string URL_PLUGIN_SUPPORT { get { return "https://www.vendor.example/support.html"; } }
 
         /// <summary>
         /// Returns plugin download website address
         /// </summary>
-        public static string URL_PUGIN_DOWNLOAD { get { return "https://www.vendor.example/revit-exporters.html" + GA_TRACKER; } }
+        public static string URL_PLUGIN_DOWNLOAD { get { return "https://www.vendor.example/revit-exporters.html" + GA_TRACKER; } }
 
         /// <summary>
         /// Null until OnStartup sets it. Concatenating null adds nothing, so the URL properties
