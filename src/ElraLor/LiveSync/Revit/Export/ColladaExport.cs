@@ -130,10 +130,10 @@ public class ColladaExport
 
 		// A random file name gives each export its own LiveSync document, and the reader below
 		// opens it again through its id.
-		using var document2 = LiveSyncNET.DocumentCreator.CreateDocument(Guid.NewGuid() + ".dae", DocumentType.LiveSyncSceneInfo, ActAppType.ElralorView);
+		using var liveSyncDocument = LiveSyncNET.DocumentCreator.CreateDocument(Guid.NewGuid() + ".dae", DocumentType.LiveSyncSceneInfo, ActAppType.ElralorView);
 		using LiveSyncDocumentConnector liveSyncDocumentConnector = new(m_loggerFactory.CreateLogger<LiveSyncDocumentConnector>(), m_fileProvider, m_actApp)
 		{
-			Document = document2,
+			Document = liveSyncDocument,
 			SkipInteriorDetails = exportingOptions.SkipInteriorDetails,
 			PushingChanges = (sender, args) =>
 			{
@@ -175,7 +175,7 @@ public class ColladaExport
 		dae.SetExtras("view_name", view.Name);
 		dae.SetExtras("revit_version", m_revitVersion.RevitNumber);
 
-		using DocumentReader documentReader = DocumentOpener.OpenDocument(document2.DocumentId)!;
+		using DocumentReader documentReader = DocumentOpener.OpenDocument(liveSyncDocument.DocumentId)!;
 		// This waits before reading the document back, so the reader sees the data sent above.
 		Monitor.WaitForMonitor();
 		Result result = ColladaExporter.SaveAsCollada(dae, documentReader) ? Result.Succeeded : Result.Failed;
