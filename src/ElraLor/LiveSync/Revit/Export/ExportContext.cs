@@ -475,19 +475,19 @@ public class ExportContext(
             }
 
             // One or two outside vertices are replaced by linearly interpolate path yielding three or four new vertices
-            bool negative1 = d0 > 0;
-            bool negative2 = d1 > 0;
-            bool negative3 = d2 > 0;
-            int numNegatives = (negative1 ? 1 : 0) + (negative2 ? 1 : 0) + (negative3 ? 1 : 0);
-            if (numNegatives == 1)
+            bool positive1 = d0 > 0;
+            bool positive2 = d1 > 0;
+            bool positive3 = d2 > 0;
+            int numPositives = (positive1 ? 1 : 0) + (positive2 ? 1 : 0) + (positive3 ? 1 : 0);
+            if (numPositives == 1)
             {
                 // Rotates the vertex order so the inside vertex is iv0. A cyclic rotation keeps
                 // the winding.
-                if (negative2)
+                if (positive2)
                 {
                     (iv0, iv1, iv2) = (iv1, iv2, iv0);
                 }
-                else if (negative3)
+                else if (positive3)
                 {
                     (iv0, iv1, iv2) = (iv2, iv0, iv1);
                 }
@@ -502,15 +502,15 @@ public class ExportContext(
                 indices.Add(o2);
                 continue;
             }
-            if (numNegatives == 2)
+            if (numPositives == 2)
             {
                 // Rotates so that iv0 is the single outside vertex and the quad is iv1, iv2, then
                 // the cuts from iv0.
-                if (!negative2)
+                if (!positive2)
                 {
                     (iv0, iv1, iv2) = (iv1, iv2, iv0);
                 }
-                else if (!negative3)
+                else if (!positive3)
                 {
                     (iv0, iv1, iv2) = (iv2, iv0, iv1);
                 }
