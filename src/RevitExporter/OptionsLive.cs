@@ -65,7 +65,7 @@ namespace RevitExporter
         {
             get
             {
-                return (double)LevelOfDetail / OptionsGlobal.ManualTessellatorDivider;
+                return LevelOfDetail / OptionsGlobal.ManualTessellatorDivider;
             }
         }
 
