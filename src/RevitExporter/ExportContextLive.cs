@@ -110,10 +110,7 @@ namespace RevitExporter {
 
         protected Transform GetProjectLocationTransform(int insertionPoint) {
             // Shared coordinates should be relative to actual Survey Point
-            Transform projectLocationTransform = Transform.Identity;
-
-            BasePoint basePoint = null;
-            basePoint = GetProjectBasePoint(insertionPoint);
+            BasePoint basePoint = GetProjectBasePoint(insertionPoint);
 
             double rotationAngle = 0;
             Parameter parameter = basePoint.get_Parameter(BuiltInParameter.BASEPOINT_ANGLETON_PARAM);
@@ -145,9 +142,7 @@ namespace RevitExporter {
             Transform transMatrix = Transform.CreateTranslation(new XYZ(eastWest, northSouth, elevation));
             // Rotation about Z is applied first, then the point is offset, so the rotation turns
             // about the origin.
-            Transform finalMatrix = transMatrix * matrixRot;
-
-            return finalMatrix;
+            return transMatrix * matrixRot;
         }
 
         protected void SelectCurrentDocument() {
@@ -359,8 +354,7 @@ namespace RevitExporter {
                 }
 
                 Transform tr = transformationStack.Peek();
-                IRevitMesh m = null;
-                m = new RevitMeshSIMD(tr, mesh);
+                IRevitMesh m = new RevitMeshSIMD(tr, mesh);
 
                 sceneManager.AddGeometry(currentElementUID, currentMaterialUID, m, isElementDoubleSided);
             }
