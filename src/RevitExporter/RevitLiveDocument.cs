@@ -650,7 +650,7 @@ namespace RevitExporter
         /// </returns>
         private ICollection<Element> GetModelElements()
         {
-            ICollection<Element> result = new FilteredElementCollector(document).
+            return new FilteredElementCollector(document).
                     WhereElementIsNotElementType().
                     WhereElementIsViewIndependent().
                     Where(e => {
@@ -687,7 +687,6 @@ namespace RevitExporter
                         return b;
                     }).
                     ToList();
-            return result;
         }
         /// <summary>
         /// Checks if full export of element is required after the type is modified, by checking if exporter can draw this element
