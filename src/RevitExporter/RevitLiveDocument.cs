@@ -469,14 +469,14 @@ namespace RevitExporter
             // position. The view and up directions are only rotated, because directions must not
             // be translated.
             double tempEyeX = eye.X * Math.Cos(north) - eye.Y * Math.Sin(north);
-            double wloY = eye.X * Math.Sin(north) + eye.Y * Math.Cos(north);
-            XYZ newEye = new XYZ(tempEyeX + mapX, wloY + mapY, eye.Z + mapZ);
+            double tempEyeY = eye.X * Math.Sin(north) + eye.Y * Math.Cos(north);
+            XYZ newEye = new XYZ(tempEyeX + mapX, tempEyeY + mapY, eye.Z + mapZ);
             double tempViewX = view.X * Math.Cos(north) - view.Y * Math.Sin(north);
-            double wlViewYy = view.X * Math.Sin(north) + view.Y * Math.Cos(north);
-            XYZ newView = new XYZ(tempViewX, wlViewYy, view.Z);
+            double tempViewY = view.X * Math.Sin(north) + view.Y * Math.Cos(north);
+            XYZ newView = new XYZ(tempViewX, tempViewY, view.Z);
             double tempUpX = up.X * Math.Cos(north) - up.Y * Math.Sin(north);
-            double wlUpY = up.X * Math.Sin(north) + up.Y * Math.Cos(north);
-            XYZ newUp = new XYZ(tempUpX, wlUpY, up.Z);
+            double tempUpY = up.X * Math.Sin(north) + up.Y * Math.Cos(north);
+            XYZ newUp = new XYZ(tempUpX, tempUpY, up.Z);
             return new ViewOrientation3D(newEye, newUp, newView);
         }
         /// <summary>
