@@ -609,13 +609,13 @@ namespace RevitExporter
         /// </returns>
         protected float[] CreateCameraLookAt(XYZ eye, XYZ forward, XYZ up)
         {
-            Vector3 reVeye = new Vector3((float)eye.X, (float)eye.Z, (float)eye.Y);
+            Vector3 reEye = new Vector3((float)eye.X, (float)eye.Z, (float)eye.Y);
             // The look-at target is the eye minus the forward vector, all in the swapped Y-up
             // frame and still in feet.
-            Vector3 reLookat = reVeye - new Vector3((float)forward.X, (float)forward.Z, (float)forward.Y);
+            Vector3 reLookat = reEye - new Vector3((float)forward.X, (float)forward.Z, (float)forward.Y);
             Vector3 reUpVector = new Vector3((float)up.X, (float)up.Z, (float)up.Y);
 
-            Matrix4x4 result = Matrix4x4.CreateLookAt(reVeye, reLookat, reUpVector);
+            Matrix4x4 result = Matrix4x4.CreateLookAt(reEye, reLookat, reUpVector);
             // The translation is removed so the inverse is only the rotation. Below, the
             // translation is replaced with the eye position in metres.
             result.M41 = 0;
@@ -630,9 +630,9 @@ namespace RevitExporter
             {
                 return null;
             }
-            _result.M41 = reVeye.X * 0.3048f;
-            _result.M42 = reVeye.Y * 0.3048f;
-            _result.M43 = reVeye.Z * 0.3048f;
+            _result.M41 = reEye.X * 0.3048f;
+            _result.M42 = reEye.Y * 0.3048f;
+            _result.M43 = reEye.Z * 0.3048f;
             // The matrix is written out in row order: M11..M14, then M21..M24, and so on.
             return new float[] {
                             _result.M11, _result.M12, _result.M13, _result.M14,
