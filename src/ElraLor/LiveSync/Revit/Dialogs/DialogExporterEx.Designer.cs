@@ -49,7 +49,7 @@ public class DialogExporterEx : Form
     this.SaveFileDialog.FileName = fileName;
     this.SaveFileDialog.InitialDirectory = lastDir;
     this.SaveFileDialog.RestoreDirectory = true;
-    return this.ShowDialog() != DialogResult.OK || this.SaveFileDialog.FileName == "" ? (OptionsExporter) null : this.options;
+    return this.ShowDialog() != DialogResult.OK || this.SaveFileDialog.FileName == "" ? null : this.options;
   }
 
   private void button1_Click(object sender, EventArgs e)
@@ -82,7 +82,7 @@ public class DialogExporterEx : Form
 
   private void InitializeComponent()
   {
-    this.components = (IContainer) new System.ComponentModel.Container();
+    this.components = new System.ComponentModel.Container();
     ComponentResourceManager componentResourceManager = new ComponentResourceManager(typeof (DialogExporterEx));
     this.label3 = new Label();
     this.button1 = new Button();
@@ -127,19 +127,19 @@ public class DialogExporterEx : Form
     this.label1.Size = new Size(77, 13);
     this.label1.TabIndex = 1;
     this.label1.Text = "Insertion Point:";
-    this.toolTip1.SetToolTip((Control) this.label1, "Defines insertion point of object in Lordero");
+    this.toolTip1.SetToolTip(this.label1, "Defines insertion point of object in Lordero");
     this.InsertionPoint.DropDownStyle = ComboBoxStyle.DropDownList;
     this.InsertionPoint.FormattingEnabled = true;
     this.InsertionPoint.Items.AddRange(new object[2]
     {
-      (object) "Base Point (project north)",
-      (object) "Survey Point (true north)"
+      "Base Point (project north)",
+      "Survey Point (true north)"
     });
     this.InsertionPoint.Location = new Point(99, 46);
     this.InsertionPoint.Name = "InsertionPoint";
     this.InsertionPoint.Size = new Size(145, 21);
     this.InsertionPoint.TabIndex = 2;
-    this.toolTip1.SetToolTip((Control) this.InsertionPoint, "Defines insertion point of object in Lordero");
+    this.toolTip1.SetToolTip(this.InsertionPoint, "Defines insertion point of object in Lordero");
     this.label2.AutoSize = true;
     this.label2.BackColor = SystemColors.ButtonFace;
     this.label2.Location = new Point(292, 270);
@@ -154,7 +154,7 @@ public class DialogExporterEx : Form
     this.SkipInteriorDetails.Size = new Size(114, 17);
     this.SkipInteriorDetails.TabIndex = 7;
     this.SkipInteriorDetails.Text = "Skip interior details";
-    this.toolTip1.SetToolTip((Control) this.SkipInteriorDetails, "Skip all interior elements.");
+    this.toolTip1.SetToolTip(this.SkipInteriorDetails, "Skip all interior elements.");
     this.SkipInteriorDetails.UseVisualStyleBackColor = true;
     this.CollectTextures.AutoSize = true;
     this.CollectTextures.Location = new Point(12, 73);
@@ -162,7 +162,7 @@ public class DialogExporterEx : Form
     this.CollectTextures.Size = new Size(98, 17);
     this.CollectTextures.TabIndex = 3;
     this.CollectTextures.Text = "Collect textures";
-    this.toolTip1.SetToolTip((Control) this.CollectTextures, "Copy all textures to subfolder and change texture paths to relative.");
+    this.toolTip1.SetToolTip(this.CollectTextures, "Copy all textures to subfolder and change texture paths to relative.");
     this.CollectTextures.UseVisualStyleBackColor = true;
     this.ExportNodes.AutoSize = true;
     this.ExportNodes.Location = new Point(12, 119);
@@ -170,7 +170,7 @@ public class DialogExporterEx : Form
     this.ExportNodes.Size = new Size(88, 17);
     this.ExportNodes.TabIndex = 5;
     this.ExportNodes.Text = "Export nodes";
-    this.toolTip1.SetToolTip((Control) this.ExportNodes, "Export nodes for the 'Place item on nodes' function");
+    this.toolTip1.SetToolTip(this.ExportNodes, "Export nodes for the 'Place item on nodes' function");
     this.ExportNodes.UseVisualStyleBackColor = true;
     this.ExportLights.AutoSize = true;
     this.ExportLights.Location = new Point(12, 142);
@@ -178,7 +178,7 @@ public class DialogExporterEx : Form
     this.ExportLights.Size = new Size(83, 17);
     this.ExportLights.TabIndex = 6;
     this.ExportLights.Text = "Export lights";
-    this.toolTip1.SetToolTip((Control) this.ExportLights, "Export lights");
+    this.toolTip1.SetToolTip(this.ExportLights, "Export lights");
     this.ExportLights.UseVisualStyleBackColor = true;
     this.EmbedTextures.AutoSize = true;
     this.EmbedTextures.Location = new Point(12, 96);
@@ -186,26 +186,26 @@ public class DialogExporterEx : Form
     this.EmbedTextures.Size = new Size(99, 17);
     this.EmbedTextures.TabIndex = 4;
     this.EmbedTextures.Text = "Embed textures";
-    this.toolTip1.SetToolTip((Control) this.EmbedTextures, "Embed all textures in to the output file.");
+    this.toolTip1.SetToolTip(this.EmbedTextures, "Embed all textures in to the output file.");
     this.EmbedTextures.UseVisualStyleBackColor = true;
     this.EmbedTextures.CheckedChanged += new EventHandler(this.EmbedTextures_CheckedChanged);
-    this.AcceptButton = (IButtonControl) this.button1;
+    this.AcceptButton = this.button1;
     this.AutoScaleDimensions = new SizeF(96f, 96f);
     this.AutoScaleMode = AutoScaleMode.Dpi;
     this.AutoSize = true;
-    this.CancelButton = (IButtonControl) this.button2;
+    this.CancelButton = this.button2;
     this.ClientSize = new Size(264, 235);
-    this.Controls.Add((Control) this.EmbedTextures);
-    this.Controls.Add((Control) this.ExportLights);
-    this.Controls.Add((Control) this.ExportNodes);
-    this.Controls.Add((Control) this.CollectTextures);
-    this.Controls.Add((Control) this.SkipInteriorDetails);
-    this.Controls.Add((Control) this.label2);
-    this.Controls.Add((Control) this.InsertionPoint);
-    this.Controls.Add((Control) this.label1);
-    this.Controls.Add((Control) this.button2);
-    this.Controls.Add((Control) this.button1);
-    this.Controls.Add((Control) this.label3);
+    this.Controls.Add(this.EmbedTextures);
+    this.Controls.Add(this.ExportLights);
+    this.Controls.Add(this.ExportNodes);
+    this.Controls.Add(this.CollectTextures);
+    this.Controls.Add(this.SkipInteriorDetails);
+    this.Controls.Add(this.label2);
+    this.Controls.Add(this.InsertionPoint);
+    this.Controls.Add(this.label1);
+    this.Controls.Add(this.button2);
+    this.Controls.Add(this.button1);
+    this.Controls.Add(this.label3);
     this.FormBorderStyle = FormBorderStyle.FixedDialog;
     this.Icon = (Icon) componentResourceManager.GetObject("$this.Icon");
     this.MaximizeBox = false;
