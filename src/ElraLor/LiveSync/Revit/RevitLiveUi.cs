@@ -110,12 +110,11 @@ namespace ElraLor.LiveSync.Revit
         {
             var title = validation.GetErrorTitle();
             var result = MessageBox.Show(validation.GenerateErrorText(), title, MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
-            GpuValidationUserChoice choice = result switch {
+            return result switch {
                 DialogResult.Yes => GpuValidationUserChoice.DontAskAgain,
                 DialogResult.No => GpuValidationUserChoice.Decline,
                 _ => GpuValidationUserChoice.AcceptOnce,
             };
-            return choice;
         }
 
         public void ShowInitialExportFailed(Document doc, Exception ex)
@@ -217,12 +216,11 @@ namespace ElraLor.LiveSync.Revit
 
             if (ribbonItem != null)
             {
-                Autodesk.Windows.RibbonItem abstractButton = ribbonItem;
                 Autodesk.Windows.RibbonToolTip val = new Autodesk.Windows.RibbonToolTip();
                 val.Title = title;
-                val.Content = ((content == "") ? null : ((object)content));
-                val.ExpandedContent = ((contentEx == "") ? null : ((object)contentEx));
-                abstractButton.ToolTip = val;
+                val.Content = ((content == "") ? null : content);
+                val.ExpandedContent = ((contentEx == "") ? null : contentEx);
+                ribbonItem.ToolTip = val;
             }
             else
             {
