@@ -216,11 +216,11 @@ namespace ElraLor.LiveSync.Revit
 
             if (ribbonItem != null)
             {
-                Autodesk.Windows.RibbonToolTip val = new Autodesk.Windows.RibbonToolTip();
-                val.Title = title;
-                val.Content = ((content == "") ? null : content);
-                val.ExpandedContent = ((contentEx == "") ? null : contentEx);
-                ribbonItem.ToolTip = val;
+                Autodesk.Windows.RibbonToolTip toolTip = new Autodesk.Windows.RibbonToolTip();
+                toolTip.Title = title;
+                toolTip.Content = ((content == "") ? null : content);
+                toolTip.ExpandedContent = ((contentEx == "") ? null : contentEx);
+                ribbonItem.ToolTip = toolTip;
             }
             else
             {
