@@ -10,7 +10,7 @@ using Windows.Win32.Graphics.Gdi;
 using ElraLor.LiveSync.Revit.Properties;
 using LiveSyncNET;
 using ElraLor.Abstractions.Registry;
-using RibbonContexualHelpType = Autodesk.Revit.UI.ContextualHelpType;
+using RibbonContextualHelpType = Autodesk.Revit.UI.ContextualHelpType;
 
 namespace ElraLor.LiveSync.Revit
 {
@@ -227,7 +227,7 @@ namespace ElraLor.LiveSync.Revit
                 item.ToolTip = title;
             }
 
-            item.SetContextualHelp(new ContextualHelp(RibbonContexualHelpType.Url, endPoints.UrlPluginSupport));
+            item.SetContextualHelp(new ContextualHelp(RibbonContextualHelpType.Url, endPoints.UrlPluginSupport));
         }
 
         /// <summary>
