@@ -359,8 +359,7 @@ namespace ElraLor.LiveSync.Revit.LiveSync
                     return true;
                 }
 
-                var msg = Path.GetFileName(doc.PathName);
-                liveUi.ShowConnectionExist(msg);
+                liveUi.ShowConnectionExist(Path.GetFileName(doc.PathName));
                 return false;
             }
 
