@@ -125,7 +125,7 @@ namespace LiveSyncAPI
 		
 		public const uint StructSize = 20;
 
-		protected enum BlocStructOfs {
+		protected enum BlockStructOfs {
 				type = 0,
 				size = 4,
 				blockId = 8,
@@ -147,32 +147,32 @@ namespace LiveSyncAPI
 
 		public uint Type
 		{
-			get { return Read((uint)BlocStructOfs.type); }
-			set { Write((uint)BlocStructOfs.type, value); }
+			get { return Read((uint)BlockStructOfs.type); }
+			set { Write((uint)BlockStructOfs.type, value); }
 		}		
 		
 		public uint Size
 		{
-			get { return Read((uint)BlocStructOfs.size); }
-			set { Write((uint)BlocStructOfs.size, value); }				
+			get { return Read((uint)BlockStructOfs.size); }
+			set { Write((uint)BlockStructOfs.size, value); }				
 		}
 		
 		public uint BlockId
 		{
-			get { return Read((uint)BlocStructOfs.blockId); }
-			set { Write((uint)BlocStructOfs.blockId, value); }				
+			get { return Read((uint)BlockStructOfs.blockId); }
+			set { Write((uint)BlockStructOfs.blockId, value); }				
 		}
 
 		public uint Status
 		{
-			get { return Read((uint)BlocStructOfs.status); }
-			set { Write((uint)BlocStructOfs.status, value); }				
+			get { return Read((uint)BlockStructOfs.status); }
+			set { Write((uint)BlockStructOfs.status, value); }				
 		}
 		
 		public uint TimeStamp
 		{
-			get { return Read((uint)BlocStructOfs.timeStamp); }
-			set { Write((uint)BlocStructOfs.timeStamp, value); }				
+			get { return Read((uint)BlockStructOfs.timeStamp); }
+			set { Write((uint)BlockStructOfs.timeStamp, value); }				
 		}
 	}
 		
