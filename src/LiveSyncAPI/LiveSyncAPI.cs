@@ -868,9 +868,9 @@ namespace LiveSyncAPI
 		public void SetUvs(float[] uvs, int offset = 0)
 		{
 			// UVs start after 6 floats per point. With 100 points that is byte 12 + 2400 = 2412.
-			long m_ofs = dataPos + 4 * (pointCount * 6) + offset * 4;
+			long pos = dataPos + 4 * (pointCount * 6) + offset * 4;
 			if (null != pView)
-				pView.WriteArray(m_ofs, uvs, 0, uvs.Count());
+				pView.WriteArray(pos, uvs, 0, uvs.Count());
 		}
 			
 		/// <summary>
