@@ -295,8 +295,8 @@ namespace LiveSyncAPI
 
             // The view and stats blocks are made at once, so they take the first two free slots.
             // Their type codes must match the ones GetStatsString searches for.
-            pBlockView = CreateBlock<BlockView>(1464158550);
-            pBlockStats = CreateBlock<BlockStats>(1413567571);
+            pBlockView = CreateBlock<BlockView>((uint)BlockType.viewSync);
+            pBlockStats = CreateBlock<BlockStats>((uint)BlockType.stats);
 
             connectionName = name;
             firstSync = true;
@@ -943,7 +943,7 @@ namespace LiveSyncAPI
         public UInt32 GetStatsString(ref string statsString)
         {
             UInt32 charCount = 0;
-            List<BlockStats> statsBlocks = GetBlocks<BlockStats>(1413567571, 0, 0);
+            List<BlockStats> statsBlocks = GetBlocks<BlockStats>((uint)BlockType.stats, 0, 0);
             if (statsBlocks.Count > 0) {
                 BlockStats blockStats = statsBlocks[0];
 

@@ -384,7 +384,7 @@ namespace LiveSyncAPI
 		{
 			// Writes the surface type tag into shared memory on construction, after the base
 			// constructor has written the block id. The parameterless constructor writes nothing.
-			Type = 0x43465253;
+			Type = (uint)BlockType.surface;
 		}
 		
 		//MATERIAL DATA
@@ -567,7 +567,7 @@ namespace LiveSyncAPI
 
 		public BlockView(MemoryMappedViewAccessor buf, uint ofs, uint blockId = 0) : base(buf, ofs, blockId)
 		{
-			Type = 0x57454956;
+			Type = (uint)BlockType.viewSync;
 		}				
 		
 		public uint SyncEnabled
@@ -721,7 +721,7 @@ namespace LiveSyncAPI
 		public BlockStats(MemoryMappedViewAccessor buf, uint ofs, uint blockId = 0)
 			: base(buf, ofs, blockId)
 		{
-			Type = 0x54415453;
+			Type = (uint)BlockType.stats;
 		}
 
 		public uint JsonBufferId
