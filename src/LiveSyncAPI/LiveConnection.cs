@@ -268,7 +268,7 @@ namespace LiveSyncAPI
             pHeader = new BlockHeader(mainBuf);
             pHeader.DataOffset = 0;
             pHeader.Type = (uint)HeaderValue.TYPE;
-            pHeader.Size = 1244;
+            pHeader.Size = BlockHeader.StructSize;
             // Keeping BlockId 0 on the header means no data block gets id 0, because uniqueBlockId
             // is pre-incremented.
             pHeader.BlockId = 0;                    // Vital!
@@ -540,10 +540,10 @@ namespace LiveSyncAPI
 
                 switch ((BlockType)blockType)
                 {
-                    case BlockType.surface: pBlock.Size = 1932; break;
-                    case BlockType.viewSync: pBlock.Size = 668; break;
-                    case BlockType.stats: pBlock.Size = 28; break;
-                    default: pBlock.Size = 20; break;
+                    case BlockType.surface: pBlock.Size = BlockSurface.StructSize; break;
+                    case BlockType.viewSync: pBlock.Size = BlockView.StructSize; break;
+                    case BlockType.stats: pBlock.Size = BlockStats.StructSize; break;
+                    default: pBlock.Size = Block.StructSize; break;
                 }
 
                 pHeader.ValidBlockCount++;
