@@ -338,7 +338,7 @@ namespace LiveSyncAPI
 
             pHeader = new BlockHeader(mainBuf);
             // The data area starts one header block in, using the block size the creator stored.
-            pData = (uint)pHeader.BlockSize;
+            pData = pHeader.BlockSize;
             pCursor = new Block(mainBuf, pData);
             uniqueBufferId = 0x80000000;
 
