@@ -646,8 +646,7 @@ namespace LiveSyncAPI
                 uint matchValue = flag & mask;
                 for (uint index = 0; index <= pHeader.LastValidBlock; index++)
                 {
-                    uint dataOfs = pData + index * BlockSize;
-                    pCursor.DataOffset = dataOfs;
+                    pCursor.DataOffset = pData + index * BlockSize;
                     if (pCursor.Type == blockType)
                     {
                         if ((mask == 0) || ((pCursor.Status & mask) == matchValue))
