@@ -28,17 +28,17 @@ namespace Windows.Win32
         [global::System.Runtime.Versioning.SupportedOSPlatformAttribute("windows5.0")]
         internal static unsafe global::Windows.Win32.Foundation.HWND FindWindowEx([global::System.Runtime.InteropServices.OptionalAttribute] global::Windows.Win32.Foundation.HWND hWndParent, [global::System.Runtime.InteropServices.OptionalAttribute] global::Windows.Win32.Foundation.HWND hWndChildAfter, [global::System.Runtime.InteropServices.OptionalAttribute] string? lpszClass, [global::System.Runtime.InteropServices.OptionalAttribute] string? lpszWindow)
         {
-            fixed (char* pwszclss1_win32 = lpszWindow)
-            fixed (char* pwszclss2_win32 = lpszClass)
-            return FindWindowEx((global::Windows.Win32.Foundation.HWND)(void*)hWndParent, (global::Windows.Win32.Foundation.HWND)(void*)hWndChildAfter, new global::Windows.Win32.Foundation.PCWSTR(pwszclss2_win32), new global::Windows.Win32.Foundation.PCWSTR(pwszclss1_win32));
+            fixed (char* lpszWindowLocal = lpszWindow)
+            fixed (char* lpszClassLocal = lpszClass)
+            return FindWindowEx((global::Windows.Win32.Foundation.HWND)(void*)hWndParent, (global::Windows.Win32.Foundation.HWND)(void*)hWndChildAfter, new global::Windows.Win32.Foundation.PCWSTR(lpszClassLocal), new global::Windows.Win32.Foundation.PCWSTR(lpszWindowLocal));
         }
 
         [global::System.Runtime.CompilerServices.OverloadResolutionPriorityAttribute(1)]
         [global::System.Runtime.Versioning.SupportedOSPlatformAttribute("windows5.0")]
         internal static unsafe global::Windows.Win32.Foundation.BOOL SetWindowText(global::Windows.Win32.Foundation.HWND hWnd, [global::System.Runtime.InteropServices.OptionalAttribute] string? lpString)
         {
-            fixed (char* pwsz_win32 = lpString)
-            return SetWindowText((global::Windows.Win32.Foundation.HWND)(void*)hWnd, new global::Windows.Win32.Foundation.PCWSTR(pwsz_win32));
+            fixed (char* lpStringLocal = lpString)
+            return SetWindowText((global::Windows.Win32.Foundation.HWND)(void*)hWnd, new global::Windows.Win32.Foundation.PCWSTR(lpStringLocal));
         }
     }
 }
