@@ -30,7 +30,7 @@ namespace Windows.Win32
         {
             fixed (char* lpszWindowLocal = lpszWindow)
             fixed (char* lpszClassLocal = lpszClass)
-            return FindWindowEx((global::Windows.Win32.Foundation.HWND)(void*)hWndParent, (global::Windows.Win32.Foundation.HWND)(void*)hWndChildAfter, new global::Windows.Win32.Foundation.PCWSTR(lpszClassLocal), new global::Windows.Win32.Foundation.PCWSTR(lpszWindowLocal));
+            return FindWindowEx(hWndParent, hWndChildAfter, new global::Windows.Win32.Foundation.PCWSTR(lpszClassLocal), new global::Windows.Win32.Foundation.PCWSTR(lpszWindowLocal));
         }
 
         [global::System.Runtime.CompilerServices.OverloadResolutionPriorityAttribute(1)]
@@ -38,7 +38,7 @@ namespace Windows.Win32
         internal static unsafe global::Windows.Win32.Foundation.BOOL SetWindowText(global::Windows.Win32.Foundation.HWND hWnd, [global::System.Runtime.InteropServices.OptionalAttribute] string? lpString)
         {
             fixed (char* lpStringLocal = lpString)
-            return SetWindowText((global::Windows.Win32.Foundation.HWND)(void*)hWnd, new global::Windows.Win32.Foundation.PCWSTR(lpStringLocal));
+            return SetWindowText(hWnd, new global::Windows.Win32.Foundation.PCWSTR(lpStringLocal));
         }
     }
 }
