@@ -21,7 +21,7 @@ namespace LiveSyncAPI
 	public enum CameraType : uint
 	{
 		orthographic = 1,
-		rv_perspective = 2
+		perspective = 2
 	}
 
 	/// <summary>

@@ -536,7 +536,7 @@ namespace RevitExporter
 
                 if (view3D.IsPerspective)
                 {
-                    camera.type = CameraType.rv_perspective;
+                    camera.type = CameraType.perspective;
                     camera.lookAt = CreateCameraLookAt(eye, forward, up);
                 }
                 else
@@ -569,7 +569,7 @@ namespace RevitExporter
             if (lastCameraView == null || !lastCameraView.Equals(camera))
             {
                 lastCameraView = camera;                
-                liveConnection.UpdateCameraSync(camera.type == CameraType.rv_perspective, camera);
+                liveConnection.UpdateCameraSync(camera.type == CameraType.perspective, camera);
             }
             // This flag is set even when nothing was sent, so StopCameraSync will still tell the
             // client to stop.

@@ -199,7 +199,7 @@ namespace RevitExporter.Tests
             view.SetOrientation(new ViewOrientation3D(new XYZ(10, 20, 5), XYZ.BasisZ, XYZ.BasisY));
             live.SyncCameraPosition(view, null);
             BlockView block = Assert.Single(reader.GetBlocks<BlockView>((uint)BlockType.viewSync));
-            Assert.Equal((1u, CameraType.rv_perspective, "{3D}", 53.13), (block.SyncEnabled, block.CameraType, block.Name, Math.Round(block.Fov, 2)));
+            Assert.Equal((1u, CameraType.perspective, "{3D}", 53.13), (block.SyncEnabled, block.CameraType, block.Name, Math.Round(block.Fov, 2)));
             Assert.Equal(new[] { 3.048, 1.524, 6.096, 0, 0, 1, 0, 1, 0 }, block.Pos.Concat(block.Dir).Concat(block.Up).Select(v => Math.Round(v, 4)));
             Assert.NotEqual(new float[16], block.LookAt);
 
