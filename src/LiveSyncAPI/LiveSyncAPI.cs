@@ -287,8 +287,8 @@ namespace LiveSyncAPI
 		
 		public string Guid
 		{
-			get { return ReadWString((uint)HeaderStructOfs.guid, 64); }
-			set { WriteWString((uint)HeaderStructOfs.guid, 64, value); }
+			get { return ReadWString((uint)HeaderStructOfs.guid, LiveConnection.GUID_SIZE); }
+			set { WriteWString((uint)HeaderStructOfs.guid, LiveConnection.GUID_SIZE, value); }
 		}			
 
 		public UInt32 DataTimeStamp		
@@ -342,9 +342,9 @@ namespace LiveSyncAPI
 		protected enum BlockSurfaceStructOfs {
 				materialTimeStamp = (int)Block.StructSize,
 				name = materialTimeStamp + 4,
-				surfaceType = name + (260 * 2),
+				surfaceType = name + (LiveConnection.MAX_PATH * 2),
 				lorderoLibraryId = surfaceType + 4,
-				color =  lorderoLibraryId + (128 * 2),
+				color =  lorderoLibraryId + (LiveConnection.LIBRARY_ID_SIZE * 2),
 				colorization = color + 4,
 				gloss = colorization + 4,
 				reflectivity = gloss + 4,
@@ -359,11 +359,11 @@ namespace LiveSyncAPI
 				reserved_04 = reserved_03 + 4,
 				colorTextureTimeStamp = reserved_04 + 4,
 				colorTexturePath = colorTextureTimeStamp + 4,
-				colorTextureBufferId = colorTexturePath + (260 * 2),
+				colorTextureBufferId = colorTexturePath + (LiveConnection.MAX_PATH * 2),
 				colorTextureBufferSize = colorTextureBufferId + 4,
 				normalTextureTimeStamp = colorTextureBufferSize + 4,
 				normalTexturePath = normalTextureTimeStamp + 4,
-				normalTextureBufferId = normalTexturePath + (260 * 2),
+				normalTextureBufferId = normalTexturePath + (LiveConnection.MAX_PATH * 2),
 				normalTextureBufferSize = normalTextureBufferId + 4,
 				geometryTimeStamp = normalTextureBufferSize + 4,
 				geometryBufferId = geometryTimeStamp + 4,
@@ -396,8 +396,8 @@ namespace LiveSyncAPI
 		
 		public string Name
 		{
-			get { return ReadWString((uint)BlockSurfaceStructOfs.name, 260); }
-			set { WriteWString((uint)BlockSurfaceStructOfs.name, 260, value); }
+			get { return ReadWString((uint)BlockSurfaceStructOfs.name, LiveConnection.MAX_PATH); }
+			set { WriteWString((uint)BlockSurfaceStructOfs.name, LiveConnection.MAX_PATH, value); }
 		}
 		
 		public uint SurfaceType
@@ -408,8 +408,8 @@ namespace LiveSyncAPI
 
 		public string LorderoLibraryId
 		{
-			get { return ReadWString((uint)BlockSurfaceStructOfs.lorderoLibraryId, 128); }
-			set { WriteWString((uint)BlockSurfaceStructOfs.lorderoLibraryId, 128, value); }
+			get { return ReadWString((uint)BlockSurfaceStructOfs.lorderoLibraryId, LiveConnection.LIBRARY_ID_SIZE); }
+			set { WriteWString((uint)BlockSurfaceStructOfs.lorderoLibraryId, LiveConnection.LIBRARY_ID_SIZE, value); }
 		}
 
 		public uint Color
@@ -474,8 +474,8 @@ namespace LiveSyncAPI
 		
 		public string ColorTexturePath
 		{
-			get { return ReadWString((uint)BlockSurfaceStructOfs.colorTexturePath, 260); }
-			set { WriteWString((uint)BlockSurfaceStructOfs.colorTexturePath, 260, value); }
+			get { return ReadWString((uint)BlockSurfaceStructOfs.colorTexturePath, LiveConnection.MAX_PATH); }
+			set { WriteWString((uint)BlockSurfaceStructOfs.colorTexturePath, LiveConnection.MAX_PATH, value); }
 		}
 		
 		public uint ColorTextureBufferId
@@ -498,8 +498,8 @@ namespace LiveSyncAPI
 		
 		public string NormalTexturePath
 		{
-			get { return ReadWString((uint)BlockSurfaceStructOfs.normalTexturePath, 260); }
-			set { WriteWString((uint)BlockSurfaceStructOfs.normalTexturePath, 260, value); }
+			get { return ReadWString((uint)BlockSurfaceStructOfs.normalTexturePath, LiveConnection.MAX_PATH); }
+			set { WriteWString((uint)BlockSurfaceStructOfs.normalTexturePath, LiveConnection.MAX_PATH, value); }
 		}
 		
 		public uint NormalTextureBufferId
@@ -549,7 +549,7 @@ namespace LiveSyncAPI
 				syncEnabled = (int)Block.StructSize,
 				lookAt = syncEnabled + 4,
 				name = lookAt + (16*4),
-				type = name + (260*2),
+				type = name + (LiveConnection.MAX_PATH*2),
 				fov = type + 4,
 				pos = fov + 4,
 				dir = pos + (3*4),
@@ -598,8 +598,8 @@ namespace LiveSyncAPI
 
 		public string Name
 		{
-			get { return ReadWString((uint)BlockViewStructOfs.name, 260); }
-			set { WriteWString((uint)BlockViewStructOfs.name, 260, value); }
+			get { return ReadWString((uint)BlockViewStructOfs.name, LiveConnection.MAX_PATH); }
+			set { WriteWString((uint)BlockViewStructOfs.name, LiveConnection.MAX_PATH, value); }
 		}
 
 		/// <summary>
