@@ -846,7 +846,7 @@ namespace LiveSyncAPI
             if (camera != null)
             {
                 // The block's changed bit is cleared before LookAt is written, so a reader won't
-                // treat a half-written view as new. Line 786 sets the bit again.
+                // treat a half-written view as new. The BlockSetStatus below sets it again.
                 if (syncEnabled && (camera.lookAt != null)) {       // Prevent Lordero from messing with things
                     BlockClearStatus(pBlockView, 1);
                     pBlockView.LookAt = camera.lookAt;
